@@ -1,5 +1,5 @@
 using System;
-using Wellato;
+using Praeclarum;
 
 namespace Calca
 {

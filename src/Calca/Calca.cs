@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using AppKit;
-using Foundation;
-
 namespace Calca
 {
 	public abstract class Expression
@@ -586,7 +583,7 @@ namespace Calca
 		public bool IsInput { get; private set; }
 		public bool IsOutput { get {  return !IsInput; } }
 		public MathBlock Block { get; private set; }
-		public Wellato.StringRange InputBlockRange { get; set; }
+		public Praeclarum.StringRange InputBlockRange { get; set; }
 		public IFormatProvider FormatProvider {  get { return Block.FormatProvider; } }
 		
 		public ExpressionAction (Expression key, Expression value, bool isInput, MathBlock block)
@@ -604,7 +601,7 @@ namespace Calca
 			Block = null;
 			this.key = key;
 			Value = value;
-			InputBlockRange = new Wellato.StringRange (location, length);
+			InputBlockRange = new Praeclarum.StringRange (location, length);
 		}
 		
 		public ExpressionAction OffsetLocation (int offset)

@@ -111,6 +111,23 @@ namespace Calca.Internals
 		}
 	}
 	
+	public class DerExpression : WrtExpression
+	{
+		public DerExpression (string name) : base (name)
+		{
+		}
+
+		protected override Expression ProcessInternal (InternalExpression intern, List<Definition> arguments, VariableExpression wrt)
+		{
+			return intern.DerWrt (arguments, wrt);
+		}
+		
+		protected override Expression Process (Expression r, VariableExpression wrt)
+		{
+			return r.Der (wrt);
+		}
+	}
+	
 	public abstract class Value1FunctionBase : InternalExpression
 	{
 		protected abstract double Eval (double value);

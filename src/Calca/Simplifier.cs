@@ -386,4 +386,10 @@ namespace Calca
 			return new MatrixExpression(expr.RowCount, expr.ColumnCount, ns);
 		}
 	}
+
+	public enum MathUIMode
+	{
+		None,
+		Html,
+	}
 }

@@ -104,3 +104,17 @@ public class BinaryExpression : Expression
 		return left + " " + OperatorSymbol(Op) + " " + right;
 	}
 }
+
+public enum Binop
+{
+	And,
+	Or,
+	BinaryAnd,
+	BinaryOr,
+	EqualTo,
+	NotEqualTo,
+	LessThan,
+	LessThanOrEqual,
+	GreaterThan,
+	GreaterThanOrEqual,
+}

@@ -1,7 +1,7 @@
 using System;
 using System.Numerics;
 using System.Collections.Generic;
-using Wellato.Text;
+using Praeclarum.Text;
 using Calca.Internals;
 
 namespace Calca

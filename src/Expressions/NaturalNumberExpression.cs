@@ -1,6 +1,6 @@
 using System;
 using System.Numerics;
-using Wellato.Text;
+using Praeclarum.Text;
 using Calca.Internals;
 
 namespace Calca

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Numerics;
 using System.Collections.Generic;
-using Wellato.Text;
+using Praeclarum.Text;
 using Calca.Internals;
 
 namespace Calca

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Numerics;
-using Wellato.Text;
+using Praeclarum.Text;
 using Calca.Internals;
 
 namespace Calca

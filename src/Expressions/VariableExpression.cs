@@ -1,6 +1,6 @@
 using System;
 using System.Numerics;
-using Wellato.Text;
+using Praeclarum.Text;
 using Calca.Internals;
 
 namespace Calca
@@ -29,7 +29,7 @@ namespace Calca
 
 		public VariableExpression (string name, int location = -1)
 		{
-			if (Wellato.StringHelper.IsBlank (name)) {
+			if (Praeclarum.StringHelper.IsBlank (name)) {
 				throw new ArgumentNullException ("name");
 			}
 			Name = name;

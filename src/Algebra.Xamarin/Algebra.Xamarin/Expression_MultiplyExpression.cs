@@ -704,7 +704,7 @@ namespace Calca
 		public override bool Equals (object obj)
 		{
 			var other = obj as MultiplyExpression;
-			return other != null && ListUtils.ElementOutOfOrderEquals (other.Terms, Terms);
+			return other != null && ListUtils.ElementOutOfOrderEquals (other.Terms, Terms, 0);
 		}
 
 		/// <summary>Serves as a hash function for a particular type.</summary>

@@ -1,11 +1,8 @@
 using System;
-using Foundation;
-using AppKit;
-using ObjCRuntime;
 using System.Collections.Generic;
 using System.Linq;
-using Wellato;
-using Wellato.UI;
+using Praeclarum;
+using Praeclarum.UI;
 using System.Globalization;
 
 namespace Calca
@@ -1533,5 +1530,12 @@ namespace Calca
         {
             return "@" + Location.ToString() + " " + Text.TrimEnd();
         }
+    }
+
+    public enum FormattingMode
+    {
+        Calca,
+        Markdown,
+        PlainText,
     }
 }

@@ -76,7 +76,7 @@ namespace Calca {
 					if (isSummingOk)	{
 						env.AddDefinition(sumName, sumValue);
 					}
-					else if (!Wellato.StringHelper.IsBlank(blocks[i].Text)) {
+					else if (!Praeclarum.StringHelper.IsBlank(blocks[i].Text)) {
 						sumName = null;
 						sumIndent = 0;
 						sumValue = null;

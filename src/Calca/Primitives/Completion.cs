@@ -1,4 +1,4 @@
-using Foundation;
+using Praeclarum.UI;
 
 namespace Calca
 {

@@ -17,4 +17,9 @@ namespace Calca
         /// </summary>
         public bool FormattingChanged { get; set; }
     }
+
+    /// <summary>
+    /// Handles a text change.
+    /// </summary>
+    public delegate void TextChangedEventHandler (object sender, TextChangedEventArgs e);
 }

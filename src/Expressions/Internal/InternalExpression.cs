@@ -166,7 +166,7 @@ namespace Calca
             FloorInternal = RegOp1(a => a.Floor(), "floor");
             CeilInternal = RegOp1(a => a.Ceil(), "ceil");
             TruncateInternal = RegOp1(a => a.Truncate(), "truncate");
-            RoundInternal = RegOp1(a => a.Round(), "round");
+            RoundInternal = RegOp1(a => a.Round(0), "round");
             //Other internal functions
             RegOp(new Internals.TimeOfDayFuncall());
             LenInternal = RegOp1(a => a.Length(), "len");

@@ -864,7 +864,7 @@ namespace Calca
 			m.EvalIfNeeded();
 			
 			var at = new HtmlRichText(m.TextData) { ForPresentation = true, };
-			m.Format(at, new TextStyle(fontSizeDelta: 1));
+			m.Format(at, new TextStyle(scale: 1));
 
 			var txt = at.Html;
 

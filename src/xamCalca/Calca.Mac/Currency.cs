@@ -5,7 +5,7 @@ using System.Net;
 using System.Text.RegularExpressions;
 using System.Globalization;
 using System.Threading;
-using Wellato;
+using Praeclarum;
 
 namespace Calca
 {

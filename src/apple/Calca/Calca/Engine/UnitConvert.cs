@@ -32,7 +32,7 @@ namespace Calca
 		public static Expression Convert (Expression value, Expression units, ExpressionFormat format, MathUIMode uiMode)
 		{
 			var c = new UnitConvertExpression (value, units);
-			return c.Simplify (new Evaluator (EvalEnvironment.ForDefinitions (), format, uiMode));
+			return c.Simplify (new Evaluator (EvalEnvironment.ForDefinitions (null), format, uiMode));
 		}
 
 		public Expression Simplify (Simplifier simp)
