@@ -1,5 +1,5 @@
 using System.IO;
-using Praeclarum;
+using Praeclarum.Text;
 using Xunit;
 
 namespace Calca.Tests
@@ -28,7 +28,7 @@ namespace Calca.Tests
 		[InlineData ("[1, 2; 3, 4] * [1; 1] =>", "[3; 7]")]
 		[InlineData ("if 2 > 1 then 10 else 20 =>", "10")]
 		[InlineData ("let z = 2 in z^3 =>", "8")]
-		[InlineData ("der(x^2, x) =>", "2x")]
+		[InlineData ("der(x^2, x) =>", "2 x")]
 		[InlineData ("a + 2 = 10\na =>", "8")]
 		public void AnswersAreWrittenAfterTherefore (string text, string answer)
 		{
@@ -44,7 +44,7 @@ namespace Calca.Tests
 		[Fact]
 		public void CurrencyConverts ()
 		{
-			Assert.StartsWith ("€", Answer ("$10 in eur =>"));
+			Assert.Matches (@"^\d+\.\d+€$", Answer ("$10 in eur =>"));
 		}
 
 		[Fact]

@@ -88,7 +88,7 @@ namespace Calca {
 
 					var esc = Uri.EscapeDataString(query);
 
-					var url = string.Format ("https://www.google.com/search?client=safari&rls=en&q={0}&ie=UTF-8&oe=UTF-8", esc);
+					var url = string.Format ((Environment.GetEnvironmentVariable ("CALCA_SEARCH_URL") ?? "https://www.google.com/search") + "?client=safari&rls=en&q={0}&ie=UTF-8&oe=UTF-8", esc);
                     var req = (HttpWebRequest)WebRequest.Create(url);
 					req.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
 					req.UserAgent = "Mozilla/5.0 (Macintosh; Intel Mac OS X 10_8_3) AppleWebKit/536.28.10 (KHTML, like Gecko) Version/6.0.3 Safari/536.28.10";
