@@ -341,7 +341,7 @@ namespace Calca
         private bool IsIdentChar (int p)
         {
             char c = input [p];
-            return (c != '×' && c != '−' && c != '÷' && (IsLetterOrDigit (c) || c == '_' || c == '$' || c >= 128));
+            return (c != '×' && c != '−' && c != '÷' && c != '≤' && c != '≥' && c != '≠' && c != '¬' && (IsLetterOrDigit (c) || c == '_' || c == '$' || c >= 128));
         }
 
         private bool SubstringEquals (int startIndex, int length, string let)
@@ -655,6 +655,9 @@ namespace Calca
             bool haveExpP = false;
             Radix = 10;
             Grouped = false;
+            Percent = false;
+            NumDigits = 0;
+            Exponent = 0;
 
             // Check for 0x, etc
 

@@ -32,7 +32,7 @@ namespace Calca
 				return false;
 			}
 			for (var i = 0; i < Series.Count; i++) {
-				if (Series[i].Equals (plot.Series[i])) {
+				if (!Series[i].Equals (plot.Series[i])) {
 					return false;
 				}
 			}

@@ -17,7 +17,7 @@ namespace Calca
 		public readonly static VariableExpression Yen = new VariableExpression ("¥");
 		public readonly static VariableExpression Rupee = new VariableExpression ("₹");
 		public readonly static VariableExpression Ruble = new VariableExpression ("rub");
-		public readonly static VariableExpression Real = new VariableExpression ("$");
+		public readonly static VariableExpression Real = new VariableExpression ("brl");
 		public readonly static VariableExpression Rad = new VariableExpression ("rad");
 
 		public readonly static VariableExpression Hours = new VariableExpression ("hr");

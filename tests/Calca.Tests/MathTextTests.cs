@@ -1,6 +1,11 @@
-using System.IO;
+using System.Collections.Generic;
+using System.Linq;
+using Praeclarum;
 using Praeclarum.Text;
 using Xunit;
+
+// The unit, currency and search state is static: the tests don't run beside each other.
+[assembly: CollectionBehavior (DisableTestParallelization = true)]
 
 namespace Calca.Tests
 {
@@ -30,6 +35,8 @@ namespace Calca.Tests
 		[InlineData ("let z = 2 in z^3 =>", "8")]
 		[InlineData ("der(x^2, x) =>", "2 x")]
 		[InlineData ("a + 2 = 10\na =>", "8")]
+		[InlineData ("(1 + i) * (1 + i) =>", "2i")]
+		[InlineData ("5 brl =>", "5 brl")]
 		public void AnswersAreWrittenAfterTherefore (string text, string answer)
 		{
 			Assert.Equal (answer, Answer (text));
@@ -62,6 +69,40 @@ namespace Calca.Tests
 			var html = new HtmlRichText (m.TextData);
 			m.Format (html, TextStyle.Current);
 			Assert.Contains ("class=\"incl\"", html.Html);
+		}
+
+		[Fact]
+		public void PlotsCompareBySeries ()
+		{
+			var plots = Eval ("plot(sin(x))\nplot(cos(x))").Plots.ToList ();
+			Assert.True (plots[0].Equals (plots[0]));
+			Assert.False (plots[0].Equals (plots[1]));
+		}
+
+		[Fact]
+		public void ArgumentsReachIntoLogarithms ()
+		{
+			var function = Eval ("plot(log2(x) + x)").Plots.First ().Series[0].Function;
+			var four = new Dictionary<string, Expression> { { "x", ValueExpression.Two * ValueExpression.Two } };
+			Assert.Equal ("6", function.Value.Accept (new Substitutor (four)).Accept (new Simplifier ()).ToCode (new ExpressionFormat ()));
+		}
+
+		[Fact]
+		public void HeadingMarksAreHiddenAtTheirLevel ()
+		{
+			var m = Eval ("#### Four");
+			var html = new HtmlRichText (m.TextData);
+			m.Format (html, TextStyle.Current);
+			Assert.Contains ("class=\"hiddenh4\"", html.Html);
+		}
+
+		[Fact]
+		public void DeletingTheThereforeOfAnUnevaluatedBlockIsKept ()
+		{
+			var m = new MathText ();
+			m.SetText ("x = 1 =>");
+			var delete = new StringReplacement ("", new StringRange (7, 1));
+			Assert.Same (delete, m.GetReplacementText (delete));
 		}
 
 		[Fact]

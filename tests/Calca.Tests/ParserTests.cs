@@ -43,6 +43,7 @@ namespace Calca.Tests
 		[InlineData ("1e20")]
 		[InlineData ("\"a\\\"b\"")]
 		[InlineData ("<?b>hi</b>")]
+		[InlineData ("[5%, 0x10]")]
 		[InlineData ("(a < b) && !c")]
 		[InlineData ("(a | b) || (c & 6)")]
 		public void AnswersParseBack (string code)
@@ -61,6 +62,9 @@ namespace Calca.Tests
 		[InlineData ("$ 2 + 1", "$2 + 1")]
 		[InlineData ("x in %", "x in %")]
 		[InlineData ("| |a| - 1 |", "|(|a| - 1)|")]
+		[InlineData ("a≤b", "a <= b")]
+		[InlineData ("a≥b", "a >= b")]
+		[InlineData ("a ≠ b", "a != b")]
 		[InlineData ("(1 +\n 2)", "3")]
 		public void OperatorsBindAsToCodeExpects (string text, string code)
 		{

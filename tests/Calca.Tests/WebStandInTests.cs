@@ -85,11 +85,12 @@ namespace Calca.Tests
 					var math = new MathText ();
 					var editor = new Editor { Math = math };
 					math.Editor = editor;
-					math.SetText ("gravity on mars = ?\ngravity on mars * 2 =>");
+					// The answer above grows its block: the '?' is found at its offset after that
+					math.SetText ("x = 1 =>\ngravity on mars = ?\ngravity on mars * 2 =>");
 					math.ForceEval ();
 
 					Assert.True (editor.Replaced.Wait (TimeSpan.FromSeconds (10)));
-					Assert.Equal ("gravity on mars = 3.721 m/s^2 #googled\ngravity on mars * 2 => 7.442 m/s^2", math.TextData);
+					Assert.Equal ("x = 1 => 1\ngravity on mars = 3.721 m/s^2 #googled\ngravity on mars * 2 => 7.442 m/s^2", math.TextData);
 				}
 				finally {
 					Environment.SetEnvironmentVariable ("CALCA_SEARCH_URL", null);

@@ -762,7 +762,7 @@ namespace Calca
                     at.AddAttributes(s.Heading4, new StringRange(Location, Text.Length));
                     if (hashChars > 0)
                     {
-                        at.AddAttributes(s.Heading3Hidden, new StringRange(Location, hashChars));
+                        at.AddAttributes(s.Heading4Hidden, new StringRange(Location, hashChars));
                     }
                     break;
             }
@@ -1013,6 +1013,8 @@ namespace Calca
         
         public StringRange? GetComputedRangeAfter (StringRange range)
         {
+            if (computedRanges == null)
+                return null;
             var loc = range.Location - Location;
             foreach (var r in computedRanges) {
                 if (loc < r.Location) {

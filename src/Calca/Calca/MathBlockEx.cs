@@ -40,12 +40,12 @@ namespace Calca {
 			for (var i = startLineIndex; i < blocks.Count; i++) {
 				MathBlock prev, next;
 				var block = GetBlock(blocks, i, out prev, out next);
-				block.Eval(env, prev, next, ref format, searcher, uiMode);
-				result.Append(blocks[i].Text);
-				
 				if (i > startLineIndex) {
 					blocks[i].Location = blocks[i - 1].Location + blocks[i - 1].Length;
 				}
+				
+				block.Eval(env, prev, next, ref format, searcher, uiMode);
+				result.Append(blocks[i].Text);
 				
 				env = blocks[i].Environment;
 

@@ -390,6 +390,10 @@ namespace Calca {
 			return d.Mod (d2);
 		}
 
+		public override Expression VisitLog (LogExpression expr) {
+			return expr.Value.Accept (this).Log (expr.Base.Accept (this));
+		}
+
 		public override Expression VisitBinary (BinaryExpression expr) {
 			var l = expr.Left.Accept (this);
 			var r = expr.Right.Accept (this);
@@ -674,6 +678,8 @@ namespace Calca
 		{
 			var ri = right as ImaginaryExpression;
 			if (ri != null) {
+				if (ri.Name == Name)
+					return ValueExpression.NegativeOne;
 				var left = Name[0] - 'i';
 				var right2 = ri.Name[0] - 'i';
 				var rev = false;
