@@ -37,6 +37,7 @@ namespace Calca.Tests
 		[InlineData ("a + 2 = 10\na =>", "8")]
 		[InlineData ("(1 + i) * (1 + i) =>", "2i")]
 		[InlineData ("5 brl =>", "5 brl")]
+		[InlineData ("expand((a + 1) * (a - 1)) =>", "a^2 - 1")]
 		public void AnswersAreWrittenAfterTherefore (string text, string answer)
 		{
 			Assert.Equal (answer, Answer (text));

@@ -620,7 +620,7 @@ namespace Calca
 				}
 				else {
 					// Both are add
-					result = DistributeLeft (resultA, tA);
+					result = ValueExpression.Zero;
 					foreach (var ra in resultA.Terms) {
 						foreach (var ta in tA.Terms) {
 							result += ra * ta;
