@@ -8,9 +8,9 @@ using Foundation;
 using AppKit;
 using CoreGraphics;
 using WebKit;
-using Wellato;
-using Wellato.UI;
-using Wellato.AppKit;
+using Praeclarum;
+using Praeclarum.UI;
+using Praeclarum.AppKit;
 using ObjCRuntime;
 
 namespace Calca.Mac
@@ -53,7 +53,7 @@ namespace Calca.Mac
 
 		NSAttributedString FormatText ()
 		{
-			var t = new Wellato.NSMutableAttributedStringWrapper (Math.TextData);
+			var t = new Praeclarum.NSMutableAttributedStringWrapper (Math.TextData);
 			Math.Format (t);
 			return t.AttributedText;
 		}
@@ -461,7 +461,7 @@ namespace Calca.Mac
 				return Math.ExportInteractiveHtml (name);
 			}
 			else {
-				return Math.ExportHtml (name);
+				return Math.ExportHtml (name, true);
 			}
 		}
 
@@ -490,6 +490,7 @@ namespace Calca.Mac
 		
 		void UpdateWebPreview ()
 		{
+			webPreview.MainFrame.LoadHtmlString (GetHtml (), null);
 		}
 
 		[Action ("ExportWebPreview:")]

@@ -580,6 +580,7 @@ namespace Calca
 
 		public void SelectExpression(ITextEditor text)
 		{
+			text.SelectedRange = ExpandSelection (text.SelectedRange);
 		}
 		
 		public List<Completion> GetCompletions(int location, out string ident)

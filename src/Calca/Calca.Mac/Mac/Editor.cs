@@ -123,6 +123,10 @@ namespace Calca.Mac
 			var ts = TextStorage;
 			var tr = new NSRange (range.Location, range.Length);
 			var sr = SelectedRange;
+			if (ShouldChangeText (tr, text)) {
+				ts.Replace (tr, text);
+				DidChangeText ();
+			}
 			if (sr.Location >= 0 && sr.Location + sr.Length <= ts.Length) {
 				SetSelectedRange (sr);
 			}

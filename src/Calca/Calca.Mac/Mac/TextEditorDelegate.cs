@@ -189,7 +189,7 @@ namespace Calca.Mac
 			var ms = math.FindMatches (sr.ToStringRange ()).ToList ();
 			if (ms.Count > 0) {
 				foreach (var m in ms) {
-					lm.SetTemporaryAttributes (m.Kind == MathText.TextMatchKind.Group ? groupFormatting : identFormatting, new NSRange (m.Range.Location, m.Range.Length));
+					lm.SetTemporaryAttributes (m.Kind == MathText.TextMatchKind.Grouping ? groupFormatting : identFormatting, new NSRange (m.Range.Location, m.Range.Length));
 				}
 			}
 		}
