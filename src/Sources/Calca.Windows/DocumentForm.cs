@@ -7,9 +7,7 @@ using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using Calca.Core;
-using Calca.Engine;
-using Calca.Plotting;
+using Praeclarum;
 
 namespace Calca.Windows
 {
@@ -97,7 +95,7 @@ namespace Calca.Windows
         {
           if (!File.Exists(path))
           {
-            File.WriteAllText(path, Calculation.NewDocumentText(System.Globalization.CultureInfo.CurrentUICulture));
+            File.WriteAllText(path, MathText.NewDocHeader(System.Globalization.CultureInfo.CurrentUICulture));
           }
           Open(path, false);
         }
@@ -120,7 +118,7 @@ namespace Calca.Windows
       canvas.Math = doc.Math;
       doc.InitializeUndo();
 
-      doc.Math.Precision = Properties.Settings.Default.Precision;
+      doc.Math.NumberPrecision = Properties.Settings.Default.Precision;
 
       doc.PropertyChanged += HandleDocumentPropertyChanged;
       doc.Math.TextChanged += Math_TextChanged;
@@ -132,7 +130,7 @@ namespace Calca.Windows
 
       try
       {
-        doc.Math.CollectData();
+        doc.Math.ForceEval();
       }
       catch (Exception)
       {
@@ -172,7 +170,7 @@ namespace Calca.Windows
 
           // Wrap the replace into the undo stack. I'd like to auto-add spaces and parens
           // but better not to tempt fate
-          canvas.Replace(new MathText(value, new MathRange(index, 1)));
+          canvas.Replace(new StringReplacement(value, new StringRange(index, 1)));
         }));
     }
 
@@ -464,6 +462,7 @@ namespace Calca.Windows
 
     private void HandlePrintPreview_Click(object sender, EventArgs e)
     {
+      printDocument.PrintController = null; // Mono keeps the last Print's controller, and its preview would print
       printPreviewDialog.ShowDialog(this);
     }
 
@@ -538,13 +537,13 @@ namespace Calca.Windows
     void HandleUndo(object sender, EventArgs e)
     {
       doc.Undo();
-      doc.Math.CollectData();
+      doc.Math.ForceEval();
     }
 
     void HandleRedo(object sender, EventArgs e)
     {
       doc.Redo();
-      doc.Math.CollectData();
+      doc.Math.ForceEval();
     }
 
     void HandleSelectAll(object sender, EventArgs e)
@@ -586,14 +585,14 @@ namespace Calca.Windows
       canvas.SelectionStart = 0;
       canvas.SelectionLength = 0;
 
-      var attrs = CompilationAttributes.Default;
+      var attrs = TextStyle.Current;
       // Reset RTF saves all the RTF codes, use it to set our character format
       // Run-ins can then be sure which font they are in
       try
       {
         canvas.BeginUpdating();
         canvas.Text = "";
-        canvas.Font = new Font(CompilationAttributes.NormalFontName, CompilationAttributes.NormalFontSize * attrs.FontSizeOffset);
+        canvas.Font = new Font(TextStyle.FontName, TextStyle.FontSize * attrs.FontScale);
       }
       finally
       {
@@ -619,13 +618,13 @@ namespace Calca.Windows
           Cursor.Hide();
         }
       }
-      doc.Math.Text = editor.Text;
+      doc.Math.SetText(editor.Text);
       doc.Commit("Typing");
       sw.Reset();
       sw.Start();
       try
       {
-        doc.Math.Recalculate();
+        doc.Math.EvalIfNeeded();
       }
       catch (Exception)
       {
@@ -634,7 +633,7 @@ namespace Calca.Windows
 
     void Math_TextChanged(object sender, System.EventArgs e)
     {
-      var editor = (Calculation)sender;
+      var editor = (MathText)sender;
 
       sw.Stop();
       string msg = "Calc: " + sw.ElapsedMilliseconds;
@@ -642,15 +641,15 @@ namespace Calca.Windows
 
       sw.Reset();
       sw.Start();
-      var attrView = new AttributedTextProvider(editor.Rtf);
-      editor.After(attrView);
+      var attrView = new AttributedTextProvider(editor.TextData);
+      editor.Format(attrView);
       sw.Stop();
       msg += ", Attr: " + sw.ElapsedMilliseconds;
       total += sw.ElapsedMilliseconds;
 
       sw.Reset();
       sw.Start();
-      var rtf = attrView.Rtf(CompilationAttributes.Default.ColorCodes);
+      var rtf = attrView.Rtf(TextStyle.Current);
       sw.Stop();
       msg += ", RTF: " + sw.ElapsedMilliseconds;
       total += sw.ElapsedMilliseconds;
@@ -739,83 +738,83 @@ namespace Calca.Windows
 
     public static void OpenUrl(string url)
     {
-      ProcessStartInfo info = new ProcessStartInfo(url);
+      ProcessStartInfo info = Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", url) : new ProcessStartInfo(url);
       Process.Start(info);
     }
 
     void InitializeFonts()
     {
-      CompilationAttributes.NormalFontName = "Consolas";
-      CompilationAttributes.NormalFontSize = 13;
-      CompilationAttributes.MonospaceBoldFontName = "Consolas Bold";
-      CompilationAttributes.InlineTextFontName = "Arial";
-      CompilationAttributes.InlineTextFontSize = 13;
-      CompilationAttributes.DisplayFontSize = 13;
-      CompilationAttributes.DisplayTextFontName = "Arial Bold";
-      CompilationAttributes.DisplayFontSizeH1 = 24;
-      CompilationAttributes.DisplayFontSizeH2 = 18;
-      CompilationAttributes.DisplayFontSizeH3 = 14;
-      CompilationAttributes.BoldFontName = "Arial Bold";
-      CompilationAttributes.ItalicFontName = "Arial Italic";
-      CompilationAttributes.MonospaceItalicFontName = "Consolas Italic";
+      TextStyle.FontName = "Consolas";
+      TextStyle.FontSize = 13;
+      TextStyle.DefaultDefinitionFontName = "Consolas Bold";
+      TextStyle.BodyFontName = "Arial";
+      TextStyle.BodyFontSize = 13;
+      TextStyle.Heading4FontSize = 13;
+      TextStyle.HeadingFontName = "Arial Bold";
+      TextStyle.Heading1FontSize = 24;
+      TextStyle.Heading2FontSize = 18;
+      TextStyle.Heading3FontSize = 14;
+      TextStyle.BoldFontName = "Arial Bold";
+      TextStyle.ItalicBodyFontName = "Arial Italic";
+      TextStyle.ItalicCodeFontName = "Consolas Italic";
 
-      var pfn = CompilationAttributes.NormalFontName;
+      var pfn = TextStyle.FontName;
       if (FontFamily.Families.FirstOrDefault(x => x.Name == pfn) == null)
       {
         // Default monospace font
-        CompilationAttributes.NormalFontName = "Courier New";
-        CompilationAttributes.MonospaceBoldFontName = CompilationAttributes.NormalFontName + " Bold";
-        CompilationAttributes.MonospaceItalicFontName = CompilationAttributes.NormalFontName + " Italic";
+        TextStyle.FontName = "Courier New";
+        TextStyle.DefaultDefinitionFontName = TextStyle.FontName + " Bold";
+        TextStyle.ItalicCodeFontName = TextStyle.FontName + " Italic";
       }
 
       float fontScale = Properties.Settings.Default.FontScale;
-      CompilationAttributes.Default = new CompilationAttributes(fontScale);
+      TextStyle.Current = new TextStyle(fontScale);
     }
 
     void HandleIncreaseFontSize(object sender, EventArgs e)
     {
-      CompilationAttributes.Default = new CompilationAttributes(CompilationAttributes.Default.FontSizeOffset * 1.1546f);
+      TextStyle.Current = new TextStyle(TextStyle.Current.FontScale * 1.1546f);
       SaveFontSize();
-      doc.Math.CollectData();
+      doc.Math.ForceEval();
     }
 
     void HandleDecreaseFontSize(object sender, EventArgs e)
     {
-      CompilationAttributes.Default = new CompilationAttributes(CompilationAttributes.Default.FontSizeOffset / 1.1546f);
+      TextStyle.Current = new TextStyle(TextStyle.Current.FontScale / 1.1546f);
       SaveFontSize();
-      doc.Math.CollectData();
+      doc.Math.ForceEval();
     }
 
     void mainMenuNormalFontSize_Click(object sender, EventArgs e)
     {
-      CompilationAttributes.Default = new CompilationAttributes(1);
+      TextStyle.Current = new TextStyle(1);
       SaveFontSize();
-      doc.Math.CollectData();
+      doc.Math.ForceEval();
     }
 
     void SaveFontSize()
     {
-      Properties.Settings.Default.FontScale = CompilationAttributes.Default.FontSizeOffset;
+      Properties.Settings.Default.FontScale = TextStyle.Current.FontScale;
       Properties.Settings.Default.Save();
     }
 
     void HandleIncreasePrecision(object sender, EventArgs e)
     {
-      doc.Math.Precision = (doc.Math.Precision + 1);
+      doc.Math.NumberPrecision = (doc.Math.NumberPrecision + 1);
       SavePrecision();
-      doc.Math.CollectData();
+      doc.Math.ForceEval();
     }
 
     void HandleDecreasePrecision(object sender, EventArgs e)
     {
-      doc.Math.Precision = (doc.Math.Precision - 1);
+      doc.Math.NumberPrecision = (doc.Math.NumberPrecision - 1);
       SavePrecision();
-      doc.Math.CollectData();
+      doc.Math.ForceEval();
     }
 
     void SavePrecision()
     {
-      Properties.Settings.Default.Precision = doc.Math.Precision;
+      Properties.Settings.Default.Precision = doc.Math.NumberPrecision;
       Properties.Settings.Default.Save();
     }
 
@@ -826,7 +825,7 @@ namespace Calca.Windows
 
     void UpdatePlots()
     {
-      var actions = doc.Math.Actions.Select(x => x.Action).OfType<ActionPlot>().ToList();
+      var actions = doc.Math.Plots.ToList();
       if (actions.Count == 0)
       {
         foreach (var p in plotControls)
@@ -892,8 +891,7 @@ namespace Calca.Windows
       {
         return;
       }
-      ProcessStartInfo info = new ProcessStartInfo(uri.AbsoluteUri);
-      Process.Start(info);
+      OpenUrl(uri.AbsoluteUri);
     }
 
     static bool IsWebLink(Uri uri)
