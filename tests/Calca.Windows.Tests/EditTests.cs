@@ -31,6 +31,41 @@ namespace Calca.Windows.Tests
         Ui.Close(form);
       }
     }
+
+    [Fact]
+    public void EnterAfterAnAnswerStartsTheNextLine()
+    {
+      var form = Ui.Start();
+      try
+      {
+        Ui.Click(form, "File", "New");
+        Ui.Press(form, "1 + 2 =>\nabc");
+        Assert.Equal("1 + 2 => 3\nabc", Ui.Canvas(form).Text);
+      }
+      finally
+      {
+        Ui.Close(form);
+      }
+    }
+
+    [Fact]
+    public void TabIsFourSpacesAndBackspaceOnTheArrowTakesTheAnswer()
+    {
+      var form = Ui.Start();
+      try
+      {
+        Ui.Click(form, "File", "New");
+        Ui.Press(form, "\t2 + 2 =>");
+        Assert.Equal("    2 + 2 => 4", Ui.Canvas(form).Text);
+        Ui.Press(form, "\b");
+        Assert.Equal("    2 + 2 =", Ui.Canvas(form).Text);
+      }
+      finally
+      {
+        Ui.Close(form);
+      }
+    }
+
     [Fact]
     public void UndoAndRedoTyping()
     {

@@ -89,6 +89,23 @@ namespace Calca.Windows.Tests
       Pump();
     }
 
+    // Types text at the cursor as a keyboard does, through the canvas's key messages: for each key a key down, its
+    // character and a key up (\n is Enter; the key code is right for letters, digits, space, Enter, Tab, Backspace)
+    public static void Press(Form form, string text)
+    {
+      var canvas = Canvas(form);
+      foreach (var c in text)
+      {
+        var ch = c == '\n' ? '\r' : c;
+        var key = (Keys)char.ToUpper(ch);
+        Call(canvas, "WndProc", Message.Create(canvas.Handle, 0x100, (IntPtr)key, IntPtr.Zero)); // WM_KEYDOWN
+        Call(canvas, "WndProc", Message.Create(canvas.Handle, 0x102, (IntPtr)ch, IntPtr.Zero)); // WM_CHAR
+        Call(canvas, "WndProc", Message.Create(canvas.Handle, 0x101, (IntPtr)key, IntPtr.Zero)); // WM_KEYUP
+        Application.DoEvents();
+      }
+      Pump();
+    }
+
     // Acts on the next modal window (a dialog or a message box) as soon as it shows
     public static System.Windows.Forms.Timer WhenDialogShows(Action<Form> act)
     {

@@ -62,6 +62,49 @@ namespace Calca.Windows
       Select(System.Math.Min(start, TextLength), length);
     }
 
+    // The user's typed keys go through the math's rules for edits: Enter before an answer goes to the end of the
+    // line, typing inside an answer is refused, a tab is four spaces, deleting the > of => takes the answer with it.
+    // Tab, Backspace and Delete are taken on key down, where Mono's box acts on them.
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+      base.OnKeyDown(e);
+      var key = e.Modifiers == Keys.None ? e.KeyCode : Keys.None;
+      var start = SelectionLength > 0 || key != Keys.Back ? SelectionStart : SelectionStart - 1;
+      var range = new StringRange(start, key == Keys.Tab ? SelectionLength : System.Math.Max(SelectionLength, 1));
+      var deletes = (key == Keys.Back || key == Keys.Delete) && start >= 0 && range.End <= TextLength;
+      if (!e.Handled && (key == Keys.Tab || deletes))
+      {
+        e.Handled = e.SuppressKeyPress = Edit(key == Keys.Tab ? "\t" : "", range);
+      }
+    }
+
+    protected override void OnKeyPress(KeyPressEventArgs e)
+    {
+      base.OnKeyPress(e);
+      if (!e.Handled && (e.KeyChar >= ' ' || e.KeyChar == '\r'))
+      {
+        e.Handled = Edit(e.KeyChar == '\r' ? "\n" : e.KeyChar.ToString(), SelectedRange);
+      }
+    }
+
+    // Applies what the math makes of an edit, with the cursor after the inserted text; false leaves it to the box
+    bool Edit(string text, StringRange range)
+    {
+      var edit = new StringReplacement(text, range);
+      var replacement = Math == null ? edit : Math.GetReplacementText(edit);
+      if (replacement == edit)
+      {
+        return false;
+      }
+      if (replacement.Text.Length > 0 || replacement.Range.Length > 0)
+      {
+        Select(replacement.Range.Location, replacement.Range.Length);
+        SelectedText = replacement.Text;
+      }
+      Select(replacement.Range.Location + replacement.Text.Length, 0);
+      return true;
+    }
+
     // Pastes plain text: the document's formatting comes from its math, not from the clipboard
     public new void Paste()
     {
