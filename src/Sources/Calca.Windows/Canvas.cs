@@ -98,8 +98,7 @@ namespace Calca.Windows
       }
       if (replacement.Text.Length > 0 || replacement.Range.Length > 0)
       {
-        Select(replacement.Range.Location, replacement.Range.Length);
-        SelectedText = replacement.Text;
+        Replace(replacement);
       }
       Select(replacement.Range.Location + replacement.Text.Length, 0);
       return true;
