@@ -144,7 +144,7 @@ namespace Calca
                     break;
 
                 case '.':
-                    if ((p == 0 || input [p - 1] != '.') &&
+                    if (numberDecimalSeparator == '.' && (p == 0 || input [p - 1] != '.') &&
                         (p + 1 < input.Length && Char.IsDigit (input [p + 1])))
                     {
                         LexNumber();
@@ -606,7 +606,7 @@ namespace Calca
             try {
                 ulong v = 0;
                 for (int i = 0; i < str.Length; i++) {
-                    v <<= 1;
+                    v = checked (v * 2);
                     v |= (str [i] == '1') ? 1u : 0u;
                 }
                 val = (double)v;
@@ -633,7 +633,7 @@ namespace Calca
             try {
                 ulong v = 0;
                 for (int i = 0; i < str.Length; i++) {
-                    v <<= 3;
+                    v = checked (v * 8);
                     v |= (ulong)(str [i] - '0');
                 }
                 val = (double)v;
@@ -727,9 +727,10 @@ namespace Calca
             if (Grouped) {
                 str = str.Replace(groupSep, "").Replace(groupSep2, "");
             }
-            if (str[str.Length - 1] == '-')
+            if (str[str.Length - 1] == '-' || str[str.Length - 1] == '+')
             {
                 str = str.Substring(0, str.Length - 2);                
+                p -= 2;
             }
             else if (str[str.Length - 1] == 'e' || str[str.Length - 1] == 'E')
             {

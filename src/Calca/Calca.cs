@@ -690,7 +690,7 @@ namespace Calca
 			var s = grouped ? GroupedFormatStrings : FormatStrings;
 			var fs = s[n];
 			if (fs == null) {
-				var ds = new string('#', numDigits);
+				var ds = new string('#', n);
 				fs = (grouped ? "#,0." : "0.") + ds;
 				s[n] = fs;
 			}

@@ -159,7 +159,7 @@ public class AddExpression : Expression
 		//
 		var intExponent = exponentV.IntValue;
 		if (intExponent <= 1)
-			return this;
+			return intExponent == 1 ? this : base.Power(exponentV);
 		var rightTerms = Terms;
 		if (intExponent >= 3) {
 			var nextExponent = exponentV.SubtractValue (ValueExpression.One);

@@ -40,7 +40,7 @@ namespace Calca
 		}
 		public override int GetHashCode ()
 		{
-			return Range.GetHashCode () + Series.Sum (x => x.GetHashCode ());
+			return Series.Sum (x => x.GetHashCode ());
 		}
 
 		public override Expression Accept (ExpressionVisitor visitor)

@@ -446,7 +446,7 @@ namespace Calca
 		{
 			if (IsOne)
 				return this;
-			if (IsZero)
+			if (IsZero && !(exponent is ValueExpression))
 				return Zero;
 			ValueExpression valueExponent = exponent as ValueExpression;
 			if (valueExponent != null) {
@@ -632,7 +632,7 @@ namespace Calca
 		}
 		public override Expression Not ()
 		{
-			var a = !IsTruish;
+			var a = IsTruish;
 			if (IsDouble) {
 				if (a)
 					return Zero;

@@ -3,7 +3,7 @@ using System;
 namespace Calca
 {
 	/// <summary>
-	/// An XML literal written as <c>&lt;?tag ...&gt;...&lt;/tag&gt;</c>; Text holds it from its "&lt;" on.
+	/// An XML literal written as <c>&lt;?tag ...&gt;...&lt;/tag&gt;</c>; Text holds it from its "&lt;" on, without the "?".
 	/// </summary>
 	public class XmlExpression : Expression
 	{

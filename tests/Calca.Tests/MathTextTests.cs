@@ -38,6 +38,11 @@ namespace Calca.Tests
 		[InlineData ("(1 + i) * (1 + i) =>", "2i")]
 		[InlineData ("5 brl =>", "5 brl")]
 		[InlineData ("expand((a + 1) * (a - 1)) =>", "a^2 - 1")]
+		[InlineData ("v = [1, 2, 3, 4]\nv[1..2] =>", "[2, 3]")]
+		[InlineData ("1 / (1 + i) =>", "1/(i + 1)")]
+		[InlineData ("!0 =>", "1")]
+		[InlineData ("!true =>", "false")]
+		[InlineData ("0^0 =>", "1")]
 		public void AnswersAreWrittenAfterTherefore (string text, string answer)
 		{
 			Assert.Equal (answer, Answer (text));
@@ -86,6 +91,13 @@ namespace Calca.Tests
 			var function = Eval ("plot(log2(x) + x)").Plots.First ().Series[0].Function;
 			var four = new Dictionary<string, Expression> { { "x", ValueExpression.Two * ValueExpression.Two } };
 			Assert.Equal ("6", function.Value.Accept (new Substitutor (four)).Accept (new Simplifier ()).ToCode (new ExpressionFormat ()));
+		}
+
+		[Fact]
+		public void DefaultStyleCarriesTheFonts ()
+		{
+			Assert.Equal (TextStyle.BodyFontName, TextStyle.Current.Body.FontName);
+			Assert.Equal (TextStyle.BodyFontSize, TextStyle.Current.Body.FontSize);
 		}
 
 		[Fact]

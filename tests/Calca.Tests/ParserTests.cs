@@ -42,6 +42,7 @@ namespace Calca.Tests
 		[InlineData ("rand()")]
 		[InlineData ("1e20")]
 		[InlineData ("\"a\\\"b\"")]
+		[InlineData ("\"a\\\\b\"")]
 		[InlineData ("<?b>hi</b>")]
 		[InlineData ("[5%, 0x10]")]
 		[InlineData ("(a < b) && !c")]
@@ -66,6 +67,8 @@ namespace Calca.Tests
 		[InlineData ("a≥b", "a >= b")]
 		[InlineData ("a ≠ b", "a != b")]
 		[InlineData ("(1 +\n 2)", "3")]
+		[InlineData ("2e+x", "2 e + x")]
+		[InlineData ("2e-x", "2 e - x")]
 		public void OperatorsBindAsToCodeExpects (string text, string code)
 		{
 			Assert.Equal (code, Code (text));
@@ -124,6 +127,13 @@ namespace Calca.Tests
 			Assert.NotNull (e);
 			Assert.IsNotType<yyParser.yyUnexpectedEof> (e);
 			Assert.IsNotType<LexException> (e);
+		}
+
+		[Fact]
+		public void PointIsNoDecimalSeparatorWhereCommaIs ()
+		{
+			var de = new CultureInfo ("de-DE");
+			Assert.Throws<FormatException> (() => new ExpressionParser ().Parse ("1.5", de));
 		}
 
 		[Fact]

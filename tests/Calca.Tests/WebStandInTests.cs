@@ -75,6 +75,18 @@ namespace Calca.Tests
 			return math.TextData.Substring (text.Length).Trim ();
 		}
 
+		// The text once the search's answer has replaced its '?'
+		static string Searched (string text)
+		{
+			var math = new MathText ();
+			var editor = new Editor { Math = math };
+			math.Editor = editor;
+			math.SetText (text);
+			math.ForceEval ();
+			Assert.True (editor.Replaced.Wait (TimeSpan.FromSeconds (10)));
+			return math.TextData;
+		}
+
 		[Fact]
 		public void QuestionMarkGetsTheSearchAnswer ()
 		{
@@ -82,15 +94,11 @@ namespace Calca.Tests
 			using (var server = StartStandIn ("search_server.py", out url)) {
 				try {
 					Environment.SetEnvironmentVariable ("CALCA_SEARCH_URL", url);
-					var math = new MathText ();
-					var editor = new Editor { Math = math };
-					math.Editor = editor;
 					// The answer above grows its block: the '?' is found at its offset after that
-					math.SetText ("x = 1 =>\ngravity on mars = ?\ngravity on mars * 2 =>");
-					math.ForceEval ();
-
-					Assert.True (editor.Replaced.Wait (TimeSpan.FromSeconds (10)));
-					Assert.Equal ("x = 1 => 1\ngravity on mars = 3.721 m/s^2 #googled\ngravity on mars * 2 => 7.442 m/s^2", math.TextData);
+					Assert.Equal ("x = 1 => 1\ngravity on mars = 3.721 m/s^2 #googled\ngravity on mars * 2 => 7.442 m/s^2",
+						Searched ("x = 1 =>\ngravity on mars = ?\ngravity on mars * 2 =>"));
+					// A document with decimal commas gets the answer in its own number format
+					Assert.Equal ("@de-DE\n\nlight time to the moon = 1.281,7 ms #googled", Searched ("@de-DE\n\nlight time to the moon = ?"));
 				}
 				finally {
 					Environment.SetEnvironmentVariable ("CALCA_SEARCH_URL", null);

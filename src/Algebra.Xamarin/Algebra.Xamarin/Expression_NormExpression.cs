@@ -69,6 +69,12 @@ namespace Calca
 				Uses = true;
 				return expr;
 			}
+
+			public override Expression VisitNorm (NormExpression expr)
+			{
+				Uses = true;
+				return expr;
+			}
 		}
 		/// <summary>Modify code transformation does this expression bind tighter than an abs "||"?.</summary>
 		/// <param name="e">The Expression to process.</param>

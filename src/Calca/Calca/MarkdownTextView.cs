@@ -813,7 +813,7 @@ namespace Calca
         {
             at.AddAttributes (s.Ref, new StringRange (Location, Text.Length));
             var refg = m.Groups[MarkdownRefPatternRef];
-            var uriRange = new StringRange (Location + refg.Index, refg.Length);
+            var uriRange = new StringRange (refg.Index, refg.Length);
             dontSpellCheck.Add (uriRange);
             var urlg = m.Groups[MarkdownRefPatternUrl];
             var url = urlg.Value;

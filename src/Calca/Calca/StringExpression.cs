@@ -86,6 +86,7 @@ namespace Calca {
 				else if (c == '\t') sb.Append("\\t");
 				else if (c == '\'') sb.Append("\\'");				
 				else if (c == '\"') sb.Append("\\\"");				
+				else if (c == '\\') sb.Append("\\\\");
 				else sb.Append(c);
 			}
 			sb.Append('\"');			

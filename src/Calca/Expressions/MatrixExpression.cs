@@ -175,8 +175,8 @@ namespace Calca
             if (indices.Length == 1) {
                 var r = MakeRange (indices [0]);
                 if (r.Valid) {
-                    col = new ValRange{ Start = r.Start / RowCount, Length = 1 };
-                    row = new ValRange{ Start = r.Start - col.Start * RowCount, Length = 1 };
+                    col = new ValRange{ Start = r.Start / RowCount, Length = RowCount == 1 ? r.Length : 1 };
+                    row = new ValRange{ Start = r.Start - col.Start * RowCount, Length = ColumnCount == 1 ? r.Length : 1 };
                 }
             } else if (indices.Length == 2) {
                 row = MakeRange (indices [0]);
@@ -378,7 +378,7 @@ namespace Calca
         {
             var dim = RowCount;
             if (dim < 1)
-                return base.Abs ();
+                return ValueExpression.One;
             if (dim == 1) {
                 return Elements [0];
             }

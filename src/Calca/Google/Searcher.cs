@@ -22,8 +22,7 @@ namespace Calca {
                 throw new ArgumentNullException ("provider");
             }
             System.Globalization.NumberFormatInfo nf = (System.Globalization.NumberFormatInfo)provider.GetFormat (typeof(System.Globalization.NumberFormatInfo));
-            r = r.Replace (",", nf.NumberGroupSeparator);
-            r = r.Replace (".", nf.NumberDecimalSeparator);
+            r = Regex.Replace (r, "[,.]", m => m.Value == "," ? nf.NumberGroupSeparator : nf.NumberDecimalSeparator);
             return r;
         }
 
@@ -165,6 +164,8 @@ namespace Calca {
                     .Replace ("feet", "ft")
                     .Replace ("inches", "in")
                     .Replace ("meters", "m")
+                    .Replace ("milliseconds", "ms")
+                    .Replace ("seconds", "s")
                     .Replace ("second", "s")
                     .Replace (" million", "e6")
                     .Replace (" billion", "e9")
@@ -282,6 +283,8 @@ namespace Calca {
             var i = source.IndexOf ("span class=\"krable");
             if (i >= 0) {
                 var di = source.IndexOf ("<div", i);
+                if (di < 0)
+                    return null;
                 var start = source.IndexOf (">", di);
                 var end = source.IndexOf ("</div", start);
                 if (start >= 0 && end >= 0 && start < end) {

@@ -520,7 +520,7 @@ namespace Calca
 				// Is it commented?
 				//
 				var commentIndex = line.IndexOf ('#');
-				if (commentIndex >= 0)
+				if (commentIndex >= 0 && StringHelper.IsBlank (line.Substring (0, commentIndex)))
 					return line.Remove (commentIndex, 1);
 
 				//
@@ -701,7 +701,7 @@ namespace Calca
 			if (input.Text == "\n" && input.Range.Length == 0) {
 				var indent = GetLineIndent(input.Range.Location);
 				var i = input.Range.Location;
-				if (i < textData.Length - 2 && textData[i] == '=' && textData[i+1] == '>') {
+				if (i + 1 < textData.Length && textData[i] == '=' && textData[i+1] == '>') {
 					indent = indent + "  ";
 				}
 				return new StringReplacement("\n" + indent, input.Range);

@@ -7,8 +7,6 @@ namespace Calca
 {
 	public class TextStyle
 	{
-		
-		public static TextStyle Current = new TextStyle(1.0f);
 
 		public static string FontName = "Menlo-Regular";
 		public static float FontSize = 16;
@@ -27,6 +25,8 @@ namespace Calca
 		public static string BoldFontName = "HelveticaNeue-Bold";
 		public static string ItalicBodyFontName = "HelveticaNeue-Italic";
 		public static string ItalicCodeFontName = "Menlo-Italic";
+
+		public static TextStyle Current = new TextStyle(1.0f);
 		
 		//
 		// Colors

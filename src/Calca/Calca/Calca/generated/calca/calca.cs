@@ -452,7 +452,7 @@ namespace Calca {
 		
 		public override int GetHashCode ()
 		{
-			return Parameters.GetHashCode () + Value.GetHashCode ();
+			return Parameters.Count + Value.GetHashCode ();
 		}
 
 		public override string ToCode(ExpressionFormat format) {
