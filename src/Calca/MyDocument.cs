@@ -35,7 +35,8 @@ namespace Calca.Mac
 		{
 			try {
 				if (MathText.UnitIndex == null) {
-					MathText.UnitIndex = MathText.ReadDefinitions (new StreamReader (Path.Combine (NSBundle.MainBundle.ResourcePath, "units.txt")));
+					using (var r = new StreamReader (Path.Combine (NSBundle.MainBundle.ResourcePath, "units.txt")))
+						MathText.UnitIndex = MathText.ReadDefinitions (r);
 				}
 			}
 			catch (Exception) {
@@ -176,7 +177,8 @@ namespace Calca.Mac
 				UpdatePlots ();
 				UpdateWebPreview ();
 			}
-			catch (Exception) {
+			catch (Exception ex) {
+				Log.Error (ex);
 			}
 		}
 
@@ -562,10 +564,13 @@ namespace Calca.Mac
 					Math.EvalIfNeeded ();
 				}
 				catch (Exception) {
+					throw;
 				}
 			}
-			catch (Exception) {
-				outError = null;
+			catch (Exception ex) {
+				Console.WriteLine (ex);
+				outError = new NSError (new NSString ("Calca"), 1);
+				return false;
 			}
 			return true;
 		}

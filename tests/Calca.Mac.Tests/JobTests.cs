@@ -57,7 +57,9 @@ namespace Calca.Mac.Tests
 		{
 			File.WriteAllText ("notes.md", "# Costs\n\nrent = 100\nrent * 12 =>\n");
 			File.WriteAllText ("plain.txt", "a = 2\n");
-			RunAgain (new[] { "notes.md" }, "save copy.md", "open plain.txt", "select 6 0", "type a + 1 =>", "save");
+			File.WriteAllBytes ("latin1.txt", new byte[] { (byte)'c', (byte)'a', (byte)'f', 0xE9, (byte)'\n' });
+			RunAgain (new[] { "notes.md" }, "save copy.md", "open latin1.txt", "open plain.txt", "select 6 0", "type a + 1 =>", "save");
+			Assert.DoesNotContain (Documents, d => d.FileUrl.Path.EndsWith ("latin1.txt"));
 			var notes = Documents.Single (d => d.FileUrl.Path.EndsWith ("copy.md"));
 			Assert.Equal (FormattingMode.Markdown, notes.Math.FormattingMode);
 			Assert.Equal ("# Costs\n\nrent = 100\nrent * 12 => 1,200\n", File.ReadAllText ("copy.md"));

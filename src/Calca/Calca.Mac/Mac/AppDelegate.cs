@@ -325,7 +325,8 @@ namespace Calca.Mac
 					"    $10 in € =>\n\n" +
 					"Try it with all the other currencies listed below.", System.Globalization.CultureInfo.CurrentCulture);
 				OpenUntitledWithText (p);
-			} catch {
+			} catch (Exception ex) {
+				Console.WriteLine (ex);
 			}
 		}
 
@@ -334,7 +335,8 @@ namespace Calca.Mac
 			try {
 				var s = System.IO.File.ReadAllText (NSBundle.MainBundle.PathForResource (name, ""));
 				OpenUntitledWithText (s);
-			} catch {
+			} catch (Exception ex) {
+				Console.WriteLine (ex);
 			}
 		}
 

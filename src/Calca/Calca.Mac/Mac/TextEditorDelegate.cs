@@ -37,7 +37,8 @@ namespace Calca.Mac
 				var b = textEditor.TextStorage.Length;
 				var updateAll = a != b;
 				UpdateText (updateAll);
-			} catch (Exception) {
+			} catch (Exception ex) {
+				Log.Error (ex);
 			}
 		}
 
