@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -127,6 +128,40 @@ namespace Calca.Windows.Tests
       finally
       {
         Ui.Close(form);
+      }
+    }
+
+    [Fact]
+    public void AFileThatCannotBeOpenedAtStartLeavesANewDocument()
+    {
+      var path = Path.Combine(Ui.TempFile("gone", null), "notes.calca"); // in a folder that isn't there
+      var home = Path.GetDirectoryName(Ui.TempFile("home", null)); // the started Calcas' settings and first folder
+      var info = new ProcessStartInfo(typeof(DocumentForm).Assembly.Location) { UseShellExecute = false, WorkingDirectory = home };
+      info.EnvironmentVariables["HOME"] = home;
+      info.EnvironmentVariables["XDG_DATA_HOME"] = home;
+      var first = Process.Start(info); // the first run opens the Introduction, the next the file given
+      Process calca = null;
+      try
+      {
+        Ui.WaitForWindow("Calca Introduction.calca - Calca");
+        info.Arguments = "\"" + path + "\"";
+        calca = Process.Start(info);
+        Ui.Xdotool("windowfocus --sync " + Ui.WaitForWindow("Calca") + " key Return"); // the message
+        Ui.Xdotool("windowfocus --sync " + Ui.WaitForWindow("Untitled - Calca") + " type \"1+1=>\"");
+        Ui.Xdotool("key ctrl+s");
+        Ui.Xdotool("windowfocus --sync " + Ui.WaitForWindow("Save Calculation") + " key Return");
+        Ui.WaitForWindow("Untitled.calca - Calca");
+        Assert.Equal("1+1=> 2", File.ReadAllText(Path.Combine(home, "Untitled.calca")));
+      }
+      finally
+      {
+        foreach (var process in new[] { first, calca })
+        {
+          if (process != null && !process.HasExited)
+          {
+            process.Kill();
+          }
+        }
       }
     }
 

@@ -186,6 +186,34 @@ namespace Calca.Windows.Tests
       throw new Exception("No Calca was started on " + argument);
     }
 
+    // Runs xdotool on the display, to act on another Calca process's windows; returns what it prints
+    public static string Xdotool(string arguments)
+    {
+      var info = new System.Diagnostics.ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+      using (var process = System.Diagnostics.Process.Start(info))
+      {
+        var output = process.StandardOutput.ReadToEnd();
+        process.StandardError.ReadToEnd(); // X errors of windows that went while it looked
+        process.WaitForExit();
+        return output.Trim();
+      }
+    }
+
+    // Waits for a shown window with this exact title and returns its id; fails if none shows
+    public static string WaitForWindow(string title)
+    {
+      for (var i = 0; i < 100; i++)
+      {
+        var id = Xdotool("search --onlyvisible --name \"^" + title + "$\"");
+        if (id != "")
+        {
+          return id.Split('\n')[0];
+        }
+        Thread.Sleep(100);
+      }
+      throw new Exception("No window " + title);
+    }
+
     public static object Call(object target, string method, params object[] args)
     {
       var type = target.GetType();

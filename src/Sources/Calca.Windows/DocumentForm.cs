@@ -104,8 +104,10 @@ namespace Calca.Windows
           Setup(new MathDocument());
         }
       }
-      catch (Exception)
+      catch (Exception ex)
       {
+        Setup(new MathDocument());
+        MessageBox.Show("Could not open " + path + ": " + ex.Message, AppTitle);
       }
     }
 
@@ -601,6 +603,7 @@ namespace Calca.Windows
     }
 
     Point captureMousePosition;
+    bool cursorHidden;
 
     void canvas_TextChanged(object sender, EventArgs e)
     {
@@ -616,6 +619,7 @@ namespace Calca.Windows
         if (this.Capture)
         {
           Cursor.Hide();
+          cursorHidden = true;
         }
       }
       doc.Math.SetText(editor.Text);
@@ -831,6 +835,7 @@ namespace Calca.Windows
         foreach (var p in plotControls)
         {
           actionsPanel.Controls.Remove(p);
+          p.Dispose();
         }
         plotControls.Clear();
         return;
@@ -848,6 +853,7 @@ namespace Calca.Windows
         var c = plotControls[index];
         plotControls.RemoveAt(index);
         actionsPanel.Controls.Remove(c);
+        c.Dispose();
       }
 
       for (int i = 0; i < actions.Count; ++i)
@@ -918,14 +924,24 @@ namespace Calca.Windows
       var screenPos = PointToScreen(e.Location);
       if (captureMousePosition.X != screenPos.X || captureMousePosition.Y != screenPos.Y)
       {
-        Cursor.Show();
+        ShowCursor();
         this.Capture = false;
       }
     }
 
     void DocumentForm_Deactivate(object sender, EventArgs e)
     {
-      Cursor.Show();
+      ShowCursor();
+    }
+
+    // Shows the cursor that typing hid; Show and Hide calls must pair up
+    void ShowCursor()
+    {
+      if (cursorHidden)
+      {
+        Cursor.Show();
+        cursorHidden = false;
+      }
     }
 
     void OpenPurchase()
