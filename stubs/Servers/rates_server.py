@@ -1,4 +1,4 @@
-# Stands in for the currency-rates server that Calca's CurrencyData (src/xamCalca/Calca.Mac/Currency.cs) downloads
+# Stands in for the currency-rates server that Calca's CurrencyData (src/Currency.cs) downloads
 # from FixerUrl. Any GET answers with a rates document in the JSON shape UpdateWithFixer reads
 # ({"base":"USD","rates":{"EUR":0.8,...}}), the rates per US dollar read from rates.txt beside this file.
 # Start: python3 rates_server.py PORT   (binds 127.0.0.1; port 0 picks a free one; prints its URL when listening)

@@ -1,4 +1,4 @@
-# Stands in for the Google search server that Calca's Searcher (src/Calca/Google/Searcher.cs) asks for a `?` line.
+# Stands in for the Google search server that Calca's Searcher (src/Google/Searcher.cs) asks for a `?` line.
 # GET /search?q=QUERY answers with a results page in the "vk_ans" shape that Searcher.ParseValue reads, holding the
 # answer to QUERY from answers.txt beside this file; a query it has no answer for gets a page without an answer.
 # Start: python3 search_server.py PORT   (binds 127.0.0.1; port 0 picks a free one; prints its URL when listening)
