@@ -19,7 +19,7 @@ namespace Calca.Windows
     MathDocument doc;
     float dpi;
     float dpiScale;
-    int checkPrint;
+    int nextPageStart;
 
     public DocumentForm()
     {
@@ -475,13 +475,13 @@ namespace Calca.Windows
 
     void printDocument_BeginPrint(object sender, PrintEventArgs e)
     {
-      checkPrint = 0;
+      nextPageStart = 0;
     }
 
     void printDocument_PrintPage(object sender, PrintPageEventArgs e)
     {
-      checkPrint = canvas.Print(checkPrint, canvas.TextLength, e);
-      if (checkPrint < canvas.TextLength)
+      nextPageStart = canvas.Print(nextPageStart, canvas.TextLength, e);
+      if (nextPageStart < canvas.TextLength)
       {
         e.HasMorePages = true;
       }
