@@ -637,7 +637,7 @@ namespace Calca.Windows
 
     void Math_TextChanged(object sender, System.EventArgs e)
     {
-      var editor = (MathText)sender;
+      var math = (MathText)sender;
 
       sw.Stop();
       string msg = "Calc: " + sw.ElapsedMilliseconds;
@@ -645,8 +645,8 @@ namespace Calca.Windows
 
       sw.Reset();
       sw.Start();
-      var attrView = new AttributedTextProvider(editor.TextData);
-      editor.Format(attrView);
+      var attrView = new AttributedTextProvider(math.TextData);
+      math.Format(attrView);
       sw.Stop();
       msg += ", Attr: " + sw.ElapsedMilliseconds;
       total += sw.ElapsedMilliseconds;
