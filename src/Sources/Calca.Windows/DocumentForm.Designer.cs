@@ -31,7 +31,7 @@ namespace Calca.Windows
       this.saveAsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
       this.toolStripMenuItem6 = new System.Windows.Forms.ToolStripSeparator();
       this.mainMenuPrint = new System.Windows.Forms.ToolStripMenuItem();
-      this.HandlePrintPreview = new System.Windows.Forms.ToolStripMenuItem();
+      this.mainMenuPrintPreview = new System.Windows.Forms.ToolStripMenuItem();
       this.mainMenuPageSetup = new System.Windows.Forms.ToolStripMenuItem();
       this.toolStripMenuItem1 = new System.Windows.Forms.ToolStripSeparator();
       this.mainMenuEdit = new System.Windows.Forms.ToolStripMenuItem();
@@ -119,7 +119,7 @@ namespace Calca.Windows
         this.saveAsToolStripMenuItem,
         this.toolStripMenuItem6,
         this.mainMenuPrint,
-        this.HandlePrintPreview,
+        this.mainMenuPrintPreview,
         this.mainMenuPageSetup,
         this.toolStripMenuItem1,
         exitToolStripMenuItem});
@@ -202,12 +202,12 @@ namespace Calca.Windows
       this.mainMenuPrint.Text = "&Print...";
       this.mainMenuPrint.Click += new System.EventHandler(this.HandlePrint);
       //
-      // HandlePrintPreview
+      // mainMenuPrintPreview
       //
-      this.HandlePrintPreview.Name = "HandlePrintPreview";
-      this.HandlePrintPreview.Size = new System.Drawing.Size(495, 38);
-      this.HandlePrintPreview.Text = "Print Pre&view...";
-      this.HandlePrintPreview.Click += new System.EventHandler(this.HandlePrintPreview_Click);
+      this.mainMenuPrintPreview.Name = "mainMenuPrintPreview";
+      this.mainMenuPrintPreview.Size = new System.Drawing.Size(495, 38);
+      this.mainMenuPrintPreview.Text = "Print Pre&view...";
+      this.mainMenuPrintPreview.Click += new System.EventHandler(this.HandlePrintPreview_Click);
       //
       // mainMenuPageSetup
       //
@@ -741,7 +741,7 @@ namespace Calca.Windows
     System.Windows.Forms.PrintDialog printDialog;
     System.Drawing.Printing.PrintDocument printDocument;
     System.Windows.Forms.PageSetupDialog pageSetupDialog;
-    System.Windows.Forms.ToolStripMenuItem HandlePrintPreview;
+    System.Windows.Forms.ToolStripMenuItem mainMenuPrintPreview;
     System.Windows.Forms.PrintPreviewDialog printPreviewDialog;
     System.Windows.Forms.ToolStripMenuItem mainMenuPageSetup;
     System.Windows.Forms.ToolStripSeparator toolStripMenuItem7;
