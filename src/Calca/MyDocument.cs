@@ -123,7 +123,7 @@ namespace Calca.Mac
 				}
 				textEditor.AutomaticTextReplacementEnabled = false;
 				textEditor.ContinuousSpellCheckingEnabled = true;
-				textEditor.Font = NSFont.FromFontName (TextStyle.FontName, (nfloat)TextStyle.FontSize);
+				textEditor.Font = NSFont.FromFontName (TextStyle.FontName, TextStyle.FontSize);
 				textEditor.TextContainerInset = new CGSize (22, 11);
 				textEditor.TextStorage.SetString (FormatText ());
 				Math.Editor = textEditor;

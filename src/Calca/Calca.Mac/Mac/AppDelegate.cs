@@ -52,14 +52,14 @@ namespace Calca.Mac
 			{
 				var parts = s.Split (new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 				return new HotKeyCode {
-					Key = (VirtualKeycode)(int)uint.Parse (parts[0]),
+					Key = (VirtualKeycode)uint.Parse (parts[0]),
 					Modifiers = (HotKeyModifiers)uint.Parse (parts[1]),
 				};
 			}
 
 			public override string ToString ()
 			{
-				return string.Format ("{0} {1}", (uint)(int)Key, (uint)Modifiers);
+				return string.Format ("{0} {1}", (uint)Key, (uint)Modifiers);
 			}
 		}
 
@@ -150,7 +150,7 @@ namespace Calca.Mac
 
 				try {
 					if (Window != null) {
-						Window.MakeFirstResponder ((NSResponder)this);
+						Window.MakeFirstResponder (this);
 					}
 				} catch (Exception ex) {
 					Console.WriteLine (ex);

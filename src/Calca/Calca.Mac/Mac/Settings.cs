@@ -56,7 +56,7 @@ namespace Calca.Mac
 		public int RunCount {
 			get { return (int)d.IntForKey ("RunCount"); }
 			set {
-				d.SetInt ((nint)value, "RunCount");
+				d.SetInt (value, "RunCount");
 				d.Synchronize ();
 			}
 		}

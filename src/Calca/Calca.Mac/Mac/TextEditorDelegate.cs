@@ -205,7 +205,7 @@ namespace Calca.Mac
 			if (textEditor == null)
 				return;
 
-			var a = (NSMutableAttributedString)textEditor.TextStorage;
+			var a = textEditor.TextStorage;
 			preventSelectionChanges = true;
 			var s = new NSMutableAttributedStringWrapper (math.TextData);
 			math.Format (s, style ?? TextStyle.Current);
