@@ -543,8 +543,7 @@ namespace Calca.Mac
 		{
 			try {
 				outError = null;
-				var d = NSData.FromString (Math.TextData, NSStringEncoding.UTF8);
-				return d;
+				return NSData.FromString (Math.TextData, NSStringEncoding.UTF8);
 			}
 			catch (Exception ex) {
 				Console.WriteLine (ex);
