@@ -221,7 +221,7 @@ namespace Calca.Mac
 		void HidePlots ()
 		{
 			if (actionViewContainer.Hidden) return;
-			previousSplitViewHeight = split.Subviews[0].Frame.Width;
+			previousDividerPosition = split.Subviews[0].Frame.Width;
 			actionViewContainer.Hidden = true;
 			split.AdjustSubviews ();
 		}
@@ -230,13 +230,13 @@ namespace Calca.Mac
 		{
 			if (!actionViewContainer.Hidden) return;
 			actionViewContainer.Hidden = false;
-			if (previousSplitViewHeight <= 0) {
-				previousSplitViewHeight = split.Frame.Width * 0.666f;
+			if (previousDividerPosition <= 0) {
+				previousDividerPosition = split.Frame.Width * 0.666f;
 			}
-			if (previousSplitViewHeight > split.Frame.Width - 32) {
-				previousSplitViewHeight = split.Frame.Width - 32;
+			if (previousDividerPosition > split.Frame.Width - 32) {
+				previousDividerPosition = split.Frame.Width - 32;
 			}
-			split.SetPositionOfDivider (previousSplitViewHeight, 0);
+			split.SetPositionOfDivider (previousDividerPosition, 0);
 			split.AdjustSubviews ();
 		}
 
@@ -596,7 +596,7 @@ namespace Calca.Mac
 			}
 		}
 
-		nfloat previousSplitViewHeight = -1;
+		nfloat previousDividerPosition = -1;
 
 		[Outlet]
 		ActionsView actionView { get; set; }
