@@ -129,7 +129,7 @@ namespace Calca.Windows
         }
         else if (ch > 127)
         {
-          rtf.Append(@"\u").Append(((int)(short)ch).ToString(CultureInfo.InvariantCulture)).Append('?');
+          rtf.Append(@"\u").Append(((short)ch).ToString(CultureInfo.InvariantCulture)).Append('?');
         }
         else
         {
