@@ -222,13 +222,13 @@ namespace Calca
 			SavedData = data;
 		}
 
-		void BeginUpdate (Action k)
+		void BeginUpdate (Action onUpdated)
 		{
 			ThreadPool.QueueUserWorkItem (_ => {
 				try {
 					var data = new WebClient ().DownloadString (FixerUrl);
 					UpdateWithFixer (data);
-					k ();
+					onUpdated ();
 				}
 				catch (Exception) {
 				}

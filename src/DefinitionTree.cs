@@ -2,7 +2,7 @@ using System;
 
 namespace Calca
 {
-	public class DefinitionTree2
+	public class DefinitionTree
 	{
 		Node root;
 

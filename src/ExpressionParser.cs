@@ -103,14 +103,14 @@ namespace Calca
 			return e;
 		}
 
-		// Levels: 1 ||, 2 &&, 3 | &, 4 comparisons; then Mod ()
+		// Levels: 1 ||, 2 &&, 3 | &, 4 comparisons; then RangeOrMod ()
 		Expression Logic (int level)
 		{
-			var e = level == 4 ? Mod () : Logic (level + 1);
+			var e = level == 4 ? RangeOrMod () : Logic (level + 1);
 			Binop op;
 			while (SameLine && BinopLevel (out op) == level) {
 				Next ();
-				e = new BinaryExpression (e, op, level == 4 ? Mod () : Logic (level + 1));
+				e = new BinaryExpression (e, op, level == 4 ? RangeOrMod () : Logic (level + 1));
 			}
 			return e;
 		}
@@ -133,7 +133,7 @@ namespace Calca
 			return 0;
 		}
 
-		Expression Mod ()
+		Expression RangeOrMod ()
 		{
 			var e = Additive ();
 			if (tok == yyParser.DOTDOT && SameLine) {
@@ -142,7 +142,7 @@ namespace Calca
 			}
 			if (tok == yyParser.MOD && SameLine) {
 				Next ();
-				return e.Mod (Mod ());
+				return e.Mod (RangeOrMod ());
 			}
 			return e;
 		}

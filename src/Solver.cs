@@ -203,14 +203,14 @@ namespace Calca {
 				Expression e2;
 				// check if expression is of the form a(b)+a(c) = a(b+c)
 				if (expr.Factor (out e1, out e2)) {
-					var vEx1 = e1.UsesVariable (variable);
-					var vEx2 = e2.UsesVariable (variable);
-					if (vEx1 && vEx2) return expr; // can't factor any further
-					if (vEx1 && !vEx2) {
+					var e1UsesVariable = e1.UsesVariable (variable);
+					var e2UsesVariable = e2.UsesVariable (variable);
+					if (e1UsesVariable && e2UsesVariable) return expr; // can't factor any further
+					if (e1UsesVariable && !e2UsesVariable) {
 						dumpingGround = (dumpingGround / e2).Accept (simp);
 						return e1.Accept (this);
 					}
-					if (!vEx1 && vEx2) {
+					if (!e1UsesVariable && e2UsesVariable) {
 						dumpingGround = (dumpingGround / e1).Accept (simp);
 						return e2.Accept (this);
 					}

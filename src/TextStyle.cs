@@ -323,7 +323,7 @@ namespace Calca
 		}
 	}
 
-	public static class CTStringAttributesEx
+	public static class RichTextAttributesExtensions
 	{
 		public static void SetFont (this IRichTextAttributes attrs, string fontName, float size)
 		{

@@ -77,11 +77,11 @@ namespace Calca
 				var firstUnitVar = FirstVar (Units);
 
 				var q = v / u;
-				var q2 = q.Accept (usimp);
-				q2 *= Units;
+				var converted = q.Accept (usimp);
+				converted *= Units;
 
-				if ((q2.NumVariablesAndArguments <= Units.NumVariablesAndArguments) && (firstUnitVar == null || q2.UsesVariable (firstUnitVar))) {
-					return q2;
+				if ((converted.NumVariablesAndArguments <= Units.NumVariablesAndArguments) && (firstUnitVar == null || converted.UsesVariable (firstUnitVar))) {
+					return converted;
 				}
 
 				// Div didn't simplify

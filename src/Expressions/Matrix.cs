@@ -6,13 +6,13 @@ namespace Calca
     public class Matrix
     {
         /// <summary>
-        /// Lus the factor.
+        /// Factors the n x n matrix a (row after row) in place into L and U, with partial pivoting.
         /// </summary>
-        /// <returns><c>true</c>, if factor was lud, <c>false</c> otherwise.</returns>
+        /// <returns><c>true</c> if factored; <c>false</c> if a row is all zeros.</returns>
         /// <param name="a">The matrix.</param>
         /// <param name="n">The dimension of the matrix.</param>
-        /// <param name="ipvt">Ipvt.</param>
-        /// <param name="scaleFactors">Scale factors.</param>
+        /// <param name="ipvt">Receives, for each step k, the row swapped with row k.</param>
+        /// <param name="scaleFactors">Receives each row's scale, 1 / its largest magnitude.</param>
         public static bool lu_factor (double[] a, int n, int[] ipvt, double[] scaleFactors)
         {
             int i = 0;
@@ -109,11 +109,11 @@ namespace Calca
         }
 
         /// <summary>
-        /// Lus the solve.
+        /// Solves a x = b, with a and ipvt from lu_factor; b receives x.
         /// </summary>
         /// <param name="a">The matrix.</param>
         /// <param name="n">The dimension of the matrix.</param>
-        /// <param name="ipvt">The pivot.</param>
+        /// <param name="ipvt">The row swaps.</param>
         /// <param name="b">The input vector.</param>
         public static void lu_solve (double[] a, int n, int[] ipvt, double[] b)
         {

@@ -693,8 +693,8 @@ namespace Calca.Internals
 			}
 			var m = innerExpr as MultiplyExpression;
 			if (m != null && m.Terms.Count == 2 && m.HasConstant && m.Terms[1] is VariableExpression && ((VariableExpression)m.Terms[1]).Name == wrt.Name) {
-				var inner0 = m.Terms[0];
-				return IntExpression.WithConstant ((ValueExpression.One / inner0) * SinInternal.Call (innerExpr));
+				var coefficient = m.Terms[0];
+				return IntExpression.WithConstant ((ValueExpression.One / coefficient) * SinInternal.Call (innerExpr));
 			}
 			return base.IntWrt (args, wrt);
 		}
@@ -768,8 +768,8 @@ namespace Calca.Internals
 			}
 			var m = innerExpr as MultiplyExpression;
 			if (m != null && m.Terms.Count == 2 && m.HasConstant && m.Terms[1] is VariableExpression && ((VariableExpression)m.Terms[1]).Name == wrt.Name) {
-				var inner0 = m.Terms[0];
-				return IntExpression.WithConstant ((ValueExpression.NegativeOne / inner0) * CosInternal.Call (innerExpr));
+				var coefficient = m.Terms[0];
+				return IntExpression.WithConstant ((ValueExpression.NegativeOne / coefficient) * CosInternal.Call (innerExpr));
 			}
 			return base.IntWrt (args, wrt);
 		}

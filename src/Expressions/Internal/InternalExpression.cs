@@ -210,11 +210,11 @@ namespace Calca
                     Expression arg0 = args[0].Value;
                     Expression arg1 = args[1].Value;
 
-                    var vvalue0 = arg0 as ValueExpression;
-                    var vvalue1 = arg1 as ValueExpression;
-                    if (vvalue0 != null && vvalue1 != null)
+                    var value0 = arg0 as ValueExpression;
+                    var value1 = arg1 as ValueExpression;
+                    if (value0 != null && value1 != null)
                     {
-                        Expression result = new ValueExpression(tv2(vvalue0.DoubleValue, vvalue1.DoubleValue), vvalue0, vvalue1);
+                        Expression result = new ValueExpression(tv2(value0.DoubleValue, value1.DoubleValue), value0, value1);
                         if (filter != null)
                             result = filter(result);
                         return result;
