@@ -297,7 +297,7 @@ public class AddExpression : Expression
 			//
 			// Otherwise, make it
 			//
-			var normExps = new List<Expression> { (ValueExpression)ValueExpression.One };
+			var normExps = new List<Expression> { ValueExpression.One };
 			normExps.AddRange (m.Terms);
 			return normExps;
 		}
@@ -305,7 +305,7 @@ public class AddExpression : Expression
 		//
 		// Everything else just has an invisible 1 coefficient
 		//
-		return new List<Expression> { (ValueExpression)ValueExpression.One, e };
+		return new List<Expression> { ValueExpression.One, e };
 	}
 
 	public bool HasConstant

@@ -259,8 +259,8 @@ namespace Calca
 				otherStartIndex++;
 			}
 
-			var v1 = HasConstant ? Terms[0] : (Expression)ValueExpression.One;
-			var v2 = x.HasConstant ? x.Terms[0] : (Expression)ValueExpression.One;
+			var v1 = HasConstant ? Terms[0] : ValueExpression.One;
+			var v2 = x.HasConstant ? x.Terms[0] : ValueExpression.One;
 
 	        switch (op) {
 	        case Binop.LessThan:

@@ -92,7 +92,7 @@ namespace Calca
 			case 4:
 				return Four;
 			default:
-				return new ValueExpression ((double)i);
+				return new ValueExpression (i);
 			}
 		}
 		public static ValueExpression GetMagnitude (char ch)
@@ -581,7 +581,7 @@ namespace Calca
 		{
 			var x = (uint)LongValue;
 			var y = (uint)other.LongValue;
-			return new ValueExpression (((double)((x & y) & 0xffffffff)), this, other);
+			return new ValueExpression ((x & y) & 0xffffffff, this, other);
 		}
 		public override Expression BinaryOr (Expression right)
 		{
@@ -595,7 +595,7 @@ namespace Calca
 		{
 			var x = (uint)LongValue;
 			var y = (uint)other.LongValue;
-			return new ValueExpression (((double)((x | y) & 0xffffffff)), this, other);
+			return new ValueExpression ((x | y) & 0xffffffff, this, other);
 		}
 		public ValueExpression EqualToValue (ValueExpression other)
 		{

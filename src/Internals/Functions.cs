@@ -107,7 +107,7 @@ namespace Calca.Internals
 		
 		public static Expression WithConstant (Expression expression)
 		{
-			return expression + (Expression)(new VariableExpression ("C", -1));
+			return expression + new VariableExpression ("C", -1);
 		}
 	}
 	
@@ -258,11 +258,11 @@ namespace Calca.Internals
 			Expression e = ValueExpression.Zero;
 			var hours = tod.Days*24 + tod.Hours;
 			if (hours > 0)
-				e += new ValueExpression((double)hours, 10, false, 0) * VariableExpression.Hours;
+				e += new ValueExpression(hours, 10, false, 0) * VariableExpression.Hours;
 			if (tod.Minutes > 0)
-				e += new ValueExpression((double)tod.Minutes, 10, false, 0) * VariableExpression.Minutes;
+				e += new ValueExpression(tod.Minutes, 10, false, 0) * VariableExpression.Minutes;
 			if (tod.Seconds > 0)
-				e += new ValueExpression((double)tod.Seconds, 10, false, 0) * VariableExpression.Seconds;
+				e += new ValueExpression(tod.Seconds, 10, false, 0) * VariableExpression.Seconds;
 			
 			return e;
 		}
@@ -932,7 +932,7 @@ namespace Calca.Internals
 				var der = f.Der (wrt).Accept (eval);
 				var term = eval.SimplifyAtPoint (der, wrt, point);
 				
-				var numTermsN = new ValueExpression ((double)n, numTermsVal);
+				var numTermsN = new ValueExpression (n, numTermsVal);
 				var factorialN = new ValueExpression (factorial, numTermsVal);
 				
 				taylor += (term / factorialN) * ((wrt - point).Power (numTermsN));
