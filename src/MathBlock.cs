@@ -19,7 +19,7 @@ namespace Calca
         public int NumCalculations { get; private set; }
         public Definition SummingDefinition { get; private set; }
 
-        private ExpressionFormat provider = new ExpressionFormat (CultureInfo.InvariantCulture, 4);
+        private ExpressionFormat provider = new ExpressionFormat (CultureInfo.InvariantCulture, ExpressionFormat.DefaultNumberPrecision);
         private bool parseSucceeded = true;
         private bool parseIncomplete = true;
         private bool lexSucceeded = true;
@@ -334,7 +334,7 @@ namespace Calca
 
             if (ass.Right == null && ass.QuestionIndex >= 0) {
                 if (searcher != null) {
-                    var code = ass.Left.ToCode(new ExpressionFormat (CultureInfo.InvariantCulture, 4));
+                    var code = ass.Left.ToCode(new ExpressionFormat (CultureInfo.InvariantCulture, ExpressionFormat.DefaultNumberPrecision));
                     var sr = searcher.Search (code, Location + ass.QuestionIndex, provider.Provider);
                     if (sr != null) {
                         var i = ass.QuestionIndex;

@@ -41,7 +41,7 @@ namespace Calca
 		int startLineIndex;
 		List<MathBlock> lines = new List<MathBlock> ();
 		EvalEnvironment stdlib = InternalExpression.CreateEnvironment();
-		int numPrecision = 4;
+		int numPrecision = ExpressionFormat.DefaultNumberPrecision;
 
 		static readonly Regex SumDefRe = new Regex(@"\+\=\s*$");
 
@@ -343,7 +343,7 @@ namespace Calca
 			var lines = ReadMathBlocks (reader);
 			var env = EvalEnvironment.ForDefinitions (null);
 			var evalEnv = env;
-			MathBlockEx.Eval (lines, 0, ref evalEnv, null, 4, MathUIMode.None);
+			MathBlockEx.Eval (lines, 0, ref evalEnv, null, ExpressionFormat.DefaultNumberPrecision, MathUIMode.None);
 			for (var e = evalEnv; e != null && e != env; e = e.Parent) {
 				foreach (var ve in e.Definitions) {
 					defs [ve.Name] = ve;
@@ -656,7 +656,7 @@ namespace Calca
 
 		public int NumberPrecision {
 			get { return numPrecision; }
-			set { numPrecision = Math.Max (0, Math.Min (24, value)); }
+			set { numPrecision = Math.Max (0, Math.Min (ExpressionFormat.MaxNumberPrecision, value)); }
 		}
 
 		string GetLineIndent(int index)

@@ -23,7 +23,7 @@ namespace Calca
 		{
 			var valueBas = bas as ValueExpression;
 			if (valueBas != null) {
-				return new ValueExpression (Math.Log (2.718281828459045, valueBas.DoubleValue), valueBas);
+				return new ValueExpression (Math.Log (Math.E, valueBas.DoubleValue), valueBas);
 			}
 			return base.Log (bas);
 		}

@@ -479,7 +479,7 @@ namespace Calca
 				return LogValue (valueBas);
 			}
 			if (VariableExpression.E == bas) {
-				return new ValueExpression (Math.Log (DoubleValue, 2.718281828459045), this);
+				return new ValueExpression (Math.Log (DoubleValue, Math.E), this);
 			}
 			return base.Log (bas);
 		}

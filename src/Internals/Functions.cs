@@ -605,7 +605,7 @@ namespace Calca.Internals
 				//
 				// Prevent this evaluation if the range is too big.
 				//
-				if (max - minValue.DoubleValue < (1 << 14)) {
+				if (max - minValue.DoubleValue < RangeExpression.MaxLoopCount) {
 					var acc = InitialValue;
 					for (var x = minValue.DoubleValue; x <= max; x++) {
 						var funcall = Funcall (fun, xName, new ValueExpression(x, minValue)).Accept (eval);
