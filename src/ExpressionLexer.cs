@@ -489,8 +489,7 @@ namespace Calca
                     p += 1;
             }
 
-            string id = input.Substring(startIndex, p - startIndex);
-            val = id;
+            val = input.Substring(startIndex, p - startIndex);
             tok = GetKeywordToken (startIndex, p - startIndex);
         }
 

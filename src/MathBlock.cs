@@ -653,8 +653,7 @@ namespace Calca
             {
                 env.RemoveDefinition(defName);
             }
-            var solution = s.Solve (wrt, env, format, uiMode);
-            return solution;
+            return s.Solve (wrt, env, format, uiMode);
         }
 
         void Invalidate ()
@@ -777,8 +776,7 @@ namespace Calca
             {
                 var stripped = MarkdownHeadingBadChars.Replace(Text.Trim().ToLowerInvariant(), "");
                 var anchor = "#" + stripped;
-                var dest = anchor;
-                r[stripped.ToUpperInvariant()] = dest;
+                r[stripped.ToUpperInvariant()] = anchor;
                 return;
             }
             

@@ -367,8 +367,7 @@ namespace Calca
 
 		MathBlock GetBlock(int blockIndex, out MathBlock prev, out MathBlock next)
 		{
-			var r = lines.GetBlock (blockIndex, out prev, out next);
-			return r;
+			return lines.GetBlock (blockIndex, out prev, out next);
 		}
 
 		public IEnumerable<MathBlock> GetBlocksInRange(StringRange range)
@@ -867,9 +866,7 @@ namespace Calca
 			var at = new HtmlRichText(m.TextData) { ForPresentation = true, };
 			m.Format(at, new TextStyle(scale: 1));
 
-			var txt = at.Html;
-
-			return txt;
+			return at.Html;
 		}
 
 		static string GetHtmlHead(string name, bool includeScript)
@@ -924,17 +921,14 @@ namespace Calca
 			var script = "<script>\n" +
 					"var calcaText = \"" + txtEnc + "\";\ncalcaForm(document.getElementsByClassName(\"calca\")[0], calcaText, 1234);\n" +
 					"</script>";
-			var txt = GetHtmlHead(name, true) + GetPresentationHtml() + 
+			return GetHtmlHead(name, true) + GetPresentationHtml() + 
 				"\n</div>\n" + script + "\n</body></html>";
-			return txt;
 		}
 
 		public string ExportHtml(string name, bool forPresentation)
 		{
-			var fileContent = GetHtmlHead(name, false) + GetPresentationHtml() + 
+			return GetHtmlHead(name, false) + GetPresentationHtml() + 
 				"\n</div></body></html>";
-
-			return fileContent;
 		}
 
 		public string ExportHtmlSnippet(string name, bool forPresentation)

@@ -359,8 +359,7 @@ namespace Calca {
 
 			void InvertRhs (Binop op, Expression expr)
 			{
-				var bop = op;
-				var be = new BinaryExpression (dumpingGround, bop, expr);
+				var be = new BinaryExpression (dumpingGround, op, expr);
 				dumpingGround = be.Accept (simp);
 			}
 

@@ -449,8 +449,7 @@ namespace Calca.Internals
 			var elems = new List<Expression>();
 			for (var k = 0; k < n; k++) {
 				var ps = new List<Definition> ();
-				var mm = m;
-				var val = k < mm.Elements.Length ? mm.Elements[k] : ValueExpression.Zero;
+				var val = k < m.Elements.Length ? m.Elements[k] : ValueExpression.Zero;
 				ps.Add(new Definition(argName, val));
 				var fcall = new FuncallExpression(fun, ps, 0);
 				
