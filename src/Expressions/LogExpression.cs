@@ -27,11 +27,11 @@ namespace Calca
 		public override Expression Der(VariableExpression wrt)
 		{
 			var constant = Base as ValueExpression;
-			var change = Base as NaturalNumberExpression;
+			var natural = Base as NaturalNumberExpression;
 			var variable = Base as VariableExpression;
 			if (variable != null && variable.Name == wrt.Name)
 				variable = null;
-			if (constant != null || variable != null || change != null)
+			if (constant != null || variable != null || natural != null)
 				return (VariableExpression.E.Log(Base) / Value) * Value.Der(wrt);
 			return base.Der(wrt);
 		}
@@ -44,8 +44,8 @@ namespace Calca
 				{
 					var variableBase = Base as VariableExpression;
 					var constant = Base as ValueExpression;
-					var change = Base as NaturalNumberExpression;
-					if ((variableBase != null && variableBase.Name != wrt.Name) || constant != null || change != null)
+					var natural = Base as NaturalNumberExpression;
+					if ((variableBase != null && variableBase.Name != wrt.Name) || constant != null || natural != null)
 						return Internals.IntExpression.WithConstant((wrt * this) - (wrt / Base.Ln()));
 				}
 			}

@@ -11,7 +11,7 @@ namespace Calca
 	/// </summary>
 	public class MultiplyExpression : Expression
 	{
-		const char Nbsp = ' ';
+		const char Space = ' ';
 
 		/// <summary>Gets the terms.</summary>
 		///
@@ -865,7 +865,7 @@ namespace Calca
 						if (i == 1 && IsNumber (Terms[0]) && ((ValueExpression)Terms[0]).Radix == 10 && !((ValueExpression)Terms[0]).IsInfinity && CanBeNextToANumber (t, ts)) {
 							if (ts.Length != 1 || (ts[0] != 'i' && ts[0] != 'j' && ts[0] != 'k' && ts[0] != '\u00B0' && ts[0] < 127)) {
 								if (!hadFirst) {
-									sb.Append(Nbsp);
+									sb.Append(Space);
 								}
 							}
 							sb.Append (ts);

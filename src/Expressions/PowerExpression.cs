@@ -87,10 +87,10 @@ namespace Calca
 				return pex * Base.Power(new ValueExpression(e - 1, pex)) * Base.Der(wrt);					
 			}
 
-			var doppled = Exponent * Base.Power(Exponent - ValueExpression.One) * Base.Der(wrt);
-			var logged = Base.Ln () * this * Exponent.Der (wrt);
+			var powerTerm = Exponent * Base.Power(Exponent - ValueExpression.One) * Base.Der(wrt);
+			var logTerm = Base.Ln () * this * Exponent.Der (wrt);
 
-			return doppled + logged;
+			return powerTerm + logTerm;
 		}
 
 		public override Expression Int(VariableExpression wrt)

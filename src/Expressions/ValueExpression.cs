@@ -128,8 +128,8 @@ namespace Calca
 				throw new NotSupportedException ("Magnitude " + ch.ToString () + " not supported");
 			}
 		}
-		internal ValueExpression (double obj, ExpressionLexer lex)
-			: this (obj, lex.Radix, lex.Grouped, lex.NumDigits)
+		internal ValueExpression (double value, ExpressionLexer lex)
+			: this (value, lex.Radix, lex.Grouped, lex.NumDigits)
 		{
 			IsPercent = lex.Percent;
 			Exponent = lex.Exponent;
