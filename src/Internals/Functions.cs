@@ -82,8 +82,8 @@ namespace Calca.Internals
 					break;
 				res = nres;
 			}
-			var funfun = res as FuncallExpression;
-			if (funfun != null  && funfun.Function == this)
+			var call = res as FuncallExpression;
+			if (call != null  && call.Function == this)
 				return res;
 			return res.Accept (s);
 		}
@@ -832,8 +832,8 @@ namespace Calca.Internals
 				return base.DerWrt (args, wrt);
 
 			var inner = args[0].Value;
-			var penner = CosInternal.Call (inner);
-			return ((ValueExpression.One / penner) / penner) * inner.Der (wrt);
+			var cos = CosInternal.Call (inner);
+			return ((ValueExpression.One / cos) / cos) * inner.Der (wrt);
 		}
 
 		protected override double Eval (double value)
