@@ -93,8 +93,8 @@ namespace Calca {
 				else if (f != null) {
 					var body = f.Value;
 					var s = new Substitutor (subEnv.Definitions.ToDictionary (x => x.Name, x => x.Value));
-					var snapack = body.Accept (s);
-					return snapack.Accept (this);
+					var substituted = body.Accept (s);
+					return substituted.Accept (this);
 				}
 				return expr;
 			}
@@ -379,9 +379,9 @@ namespace Calca {
 					return expr;
 				}
 
-				var we = expr.Accept (simp);
-				if (!we.Equals (expr)) {
-					return we.Accept (this);
+				var simplified = expr.Accept (simp);
+				if (!simplified.Equals (expr)) {
+					return simplified.Accept (this);
 				}
 				return expr;
 			}
