@@ -320,8 +320,8 @@ namespace Calca
 
         class DefRange
         {
-            public Definition Item1;
-            public StringRange Item2;
+            public Definition Definition;
+            public StringRange Range;
         }
 
         List<DefRange> defRanges = null;
@@ -346,8 +346,8 @@ namespace Calca
             }
             else if (ass.Right != null) {
                 if (ass.Left is VariableExpression) {
-                    var var = (VariableExpression)ass.Left;
-                    var varName = var.Name;
+                    var variable = (VariableExpression)ass.Left;
+                    var varName = variable.Name;
                     var rightExpr = ass.Right;
                     var rve = rightExpr as VariableExpression;
                     if (rve != null && rve.Name == varName)
@@ -357,7 +357,7 @@ namespace Calca
                         Environment = EvalEnvironment.ForDefinitions (Environment);
                         ass.Definition = newDef;
                         Environment.AddDefinition (newDef);
-                        droppedDeclVar = new StringRange (var.Location, var.Name.Length);
+                        droppedDeclVar = new StringRange (variable.Location, variable.Name.Length);
 
                         if (ass.IsSum) {
                             SummingDefinition = newDef;
@@ -562,8 +562,8 @@ namespace Calca
                     var p2 = new ExpressionParser ();
                     try {
                         p2.Parse (error, provider.Provider);
-                        foreach (var kv in p2.Groupings) {
-                            groupings.Add (new StringRange (kv.Location + newAnsLeft, kv.Length));
+                        foreach (var g in p2.Groupings) {
+                            groupings.Add (new StringRange (g.Location + newAnsLeft, g.Length));
                         }
                     }
                     catch (Exception) {
@@ -609,7 +609,7 @@ namespace Calca
                 {
                     defRanges = new List<DefRange>();
                 }
-                defRanges.Add(new DefRange { Item1 = newDef, Item2 = droppedDeclVar.Value });
+                defRanges.Add(new DefRange { Definition = newDef, Range = droppedDeclVar.Value });
             }
 
             if (ass.Right != null)
@@ -671,7 +671,7 @@ namespace Calca
         }
 
         public bool ContainsDefinitions => defRanges != null && defRanges.Count > 0;
-        public IEnumerable<Definition> Definitions => defRanges == null ? Enumerable.Empty<Definition> () : defRanges.Select (x => x.Item1);
+        public IEnumerable<Definition> Definitions => defRanges == null ? Enumerable.Empty<Definition> () : defRanges.Select (x => x.Definition);
 
         public bool ShouldSpellCheck(StringRange range)
         {
@@ -1389,7 +1389,7 @@ namespace Calca
 
             if (defRanges != null) {
                 foreach (var d in defRanges) {
-                    var r = d.Item2;
+                    var r = d.Range;
                     var r2 = new StringRange (Location + r.Location, r.Length);
                     at.AddAttributes (s.Definition, r2);
                 }
