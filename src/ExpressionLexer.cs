@@ -344,13 +344,13 @@ namespace Calca
             return (c != '×' && c != '−' && c != '÷' && c != '≤' && c != '≥' && c != '≠' && c != '¬' && (IsLetterOrDigit (c) || c == '_' || c == '$' || c >= 128));
         }
 
-        private bool SubstringEquals (int startIndex, int length, string let)
+        private bool SubstringEquals (int startIndex, int length, string word)
         {
-          if (length != let.Length)
+          if (length != word.Length)
                      return false;
              int i = 0, j = startIndex;
              while (i < length) {
-                     if (let[i] != input[j])
+                     if (word[i] != input[j])
                              return false;
                      i++;
                      j++;
