@@ -643,11 +643,18 @@ namespace AppKit
 				Delegate.TextDidChange (NSNotification.FromName ("NSTextDidChangeNotification", this));
 		}
 
-		// What typing does: the selection is replaced by the text and the cursor goes after it
 		public void InsertText (NSObject text)
 		{
+			InsertText (text, new NSRange (NSRange.NotFound, 0));
+		}
+
+		// What typing does: the range (the selection where its location is NSNotFound) is replaced by the text and
+		// the cursor goes after it
+		[Export ("insertText:replacementRange:")]
+		public void InsertText (NSObject text, NSRange replacementRange)
+		{
 			var s = text is NSAttributedString ? ((NSAttributedString)text).Value : text.ToString ();
-			var r = SelectedRange;
+			var r = replacementRange.Location == NSRange.NotFound ? SelectedRange : replacementRange;
 			if (!ShouldChangeText (r, s))
 				return;
 			TextStorage.Replace (r, s);

@@ -58,11 +58,13 @@ namespace Foundation
 		public NSObject ()
 		{
 			Handle = AllocHandle ();
+			Runtime.Register (this);
 		}
 
 		public NSObject (IntPtr handle)
 		{
 			Handle = handle;
+			Runtime.Register (this);
 		}
 
 		public NSObject (NSCoder coder) : this ()
@@ -238,6 +240,8 @@ namespace Foundation
 
 	public struct NSRange
 	{
+		public static readonly nint NotFound = nint.MaxValue;
+
 		public nint Location;
 		public nint Length;
 

@@ -3,7 +3,7 @@
 // MainMenu nib would make), calls DidFinishLaunching, opens the files named on the command line, and then takes
 // the user's actions from standard input, one a line:
 //   open FILE          open a document             save [FILE]     save the document (markdown if FILE ends in .md)
-//   type TEXT          type at the cursor (\n for Return, \t for Tab, \\ for \)
+//   type TEXT          type at the cursor (\n for Return, \t for Tab, \\ for \), through insertText:replacementRange:
 //   select START LENGTH   select characters        menu ACTION     choose the menu item of ACTION, e.g. menu indent:
 //   print              write the text of the front window
 // NSDocumentController creates the class registered as "MyDocument" and loads its window as the nib would: it
@@ -46,6 +46,7 @@ namespace AppKit
 			NSDocumentController.SharedDocumentController = new NSDocumentController ();
 			NSUserDefaults.ResetStandardUserDefaults ();
 			MonoDevelop.MacInterop.Carbon.Reset ();
+			Runtime.Start ();
 		}
 
 		public static void EnsureUIThread ()
@@ -152,9 +153,11 @@ namespace AppKit
 				if (textView == null)
 					throw new InvalidOperationException ("no text is in front");
 				var text = argument.Replace ("\\\\", "\0").Replace ("\\n", "\n").Replace ("\\t", "\t").Replace ("\0", "\\");
+				// each piece goes to the method that the text view exports for the selector, as AppKit sends it
+				var insertText = Runtime.FindMethod (textView.GetType (), "insertText:replacementRange:");
 				var chars = StringInfo.GetTextElementEnumerator (text);
 				while (chars.MoveNext ())
-					textView.InsertText (new NSString ((string)chars.Current));
+					insertText.Invoke (textView, new object[] { new NSString ((string)chars.Current), new NSRange (NSRange.NotFound, 0) });
 				break;
 			case "select":
 				if (textView == null)

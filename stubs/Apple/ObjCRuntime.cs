@@ -1,9 +1,13 @@
 // Replaces part of Xamarin.Mac's ObjCRuntime (stand-in of the Apple APIs): Selector, and the lookups the Objective-C
-// runtime does for the host: the class registered under a name, and the method exported for a selector.
+// runtime does for the host: the class registered under a name, the method exported for a selector, the object of a
+// handle, and objc_msgSendSuper (objc.c) for the front-end's own DllImport of /usr/lib/libobjc.dylib.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Runtime.Loader;
 using Foundation;
 
 namespace ObjCRuntime
@@ -33,11 +37,64 @@ namespace ObjCRuntime
 				return h;
 			}
 		}
+
+		public static Selector FromHandle (IntPtr sel)
+		{
+			lock (handles) {
+				return new Selector (handles.First (h => h.Value == sel).Key);
+			}
+		}
 	}
 
 	static class Runtime
 	{
 		const BindingFlags AllMembers = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+		delegate void MessageSendSuperHandler (IntPtr receiver, IntPtr selector, IntPtr arg1, NSRange arg2);
+		delegate void SetHandler (MessageSendSuperHandler handler);
+
+		static readonly MessageSendSuperHandler messageSendSuper = MessageSendSuper;
+		static readonly Dictionary<IntPtr, WeakReference<NSObject>> objects = new Dictionary<IntPtr, WeakReference<NSObject>> ();
+		static IntPtr objcLibrary;
+
+		// At start: libobjc-stand-in.so, built from objc.c beside the program, is handed MessageSendSuper and
+		// stands in for the Objective-C runtime's library
+		public static void Start ()
+		{
+			if (objcLibrary != IntPtr.Zero)
+				return;
+			objcLibrary = NativeLibrary.Load (Path.Combine (AppContext.BaseDirectory, "libobjc-stand-in.so"));
+			Marshal.GetDelegateForFunctionPointer<SetHandler> (NativeLibrary.GetExport (objcLibrary, "objc_stand_in_set_handler")) (messageSendSuper);
+			AssemblyLoadContext.Default.ResolvingUnmanagedDll += (assembly, name) => name == "/usr/lib/libobjc.dylib" ? objcLibrary : IntPtr.Zero;
+		}
+
+		// objc_msgSendSuper: the method that the receiver's base class exports for the selector, with the object of
+		// the argument's handle and the range. An exception can't cross the native call: it is written out
+		static void MessageSendSuper (IntPtr receiver, IntPtr selector, IntPtr arg1, NSRange arg2)
+		{
+			try {
+				var target = GetNSObject (receiver);
+				var m = FindMethod (target.GetType ().BaseType, Selector.FromHandle (selector).Name);
+				m.Invoke (target, new object[] { GetNSObject (arg1), arg2 });
+			} catch (Exception ex) {
+				Console.Error.WriteLine ("objc_msgSendSuper: " + (ex is TargetInvocationException ? ex.InnerException : ex));
+			}
+		}
+
+		public static void Register (NSObject obj)
+		{
+			lock (objects)
+				objects[obj.Handle] = new WeakReference<NSObject> (obj);
+		}
+
+		// The object that the handle stands for
+		public static NSObject GetNSObject (IntPtr handle)
+		{
+			WeakReference<NSObject> r;
+			NSObject obj;
+			lock (objects)
+				return objects.TryGetValue (handle, out r) && r.TryGetTarget (out obj) ? obj : null;
+		}
 
 		// The class registered (RegisterAttribute) under the name, as the nib and Info.plist name it
 		public static Type GetRegisteredType (string name)

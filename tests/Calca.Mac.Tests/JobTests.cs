@@ -80,6 +80,13 @@ namespace Calca.Mac.Tests
 		}
 
 		[Fact]
+		public void ReturnAfterAnAnswerKeepsWhatIsTypedNext ()
+		{
+			RunAgain (new string[0], "type x = 1/3\\n", "type x * 2 =>", "type \\n", "type abc");
+			Assert.Equal ("x = 1/3\nx * 2 => 0.6667\nabc", Text.Value);
+		}
+
+		[Fact]
 		public void CompletionsSpellingAndMatchesAtTheCursor ()
 		{
 			RunAgain (new string[0], "type Hello, this is prose.\\n\\nlength = (2 + 3)\\nlen");

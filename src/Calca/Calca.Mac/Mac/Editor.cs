@@ -69,7 +69,7 @@ namespace Calca.Mac
 			}
 		}
 
-		[Export ("insertsdfsdText:replacementRange:")]
+		[Export ("insertText:replacementRange:")]
 		public void InsertText (NSObject aString, NSRange inputRange)
 		{
 			try {
